@@ -780,4 +780,110 @@ namespace Shared.Client.Logic
             return "idle";
         }
     }
+
+    internal class LoggingInState : InternalState
+    {
+        public LoggingInState(BusinessLogic businessLogic) : base(businessLogic, ConnectionStatus.Disconnected)
+        {
+        }
+
+        protected override bool IsValidTransition(IInternalState newState)
+        {
+            return newState is LoggedInState;
+        }
+
+        public override void Process(Time currentTime)
+        {
+            BusinessLogic.ProcessLoggingIn(currentTime);
+        }
+
+        public override string ToString()
+        {
+            return "loggingIn";
+        }
+    }
+
+    internal class LoggedInState : InternalState
+    {
+        private Timeout _connectingTimeout;
+
+        public LoggedInState(BusinessLogic businessLogic, int connectingStatusTimeout) : base(businessLogic, ConnectionStatus.Connecting)
+        {
+            ResetTimeout(connectingStatusTimeout);
+        }
+
+        /// <summary>
+        /// Goes back to Connecting; the timeout starts on the next Process.
+        /// </summary>
+        public void ResetTimeout(int connectingStatusTimeout)
+        {
+            ConnectionStatus = ConnectionStatus.Connecting;
+            _connectingTimeout = new Timeout(connectingStatusTimeout);
+        }
+
+        protected override bool IsValidTransition(IInternalState newState)
+        {
+            return newState is DisconnectingState;
+        }
+
+        /// <summary>
+        /// Stays Connecting until every site is connected or the timeout has passed; from then on
+        /// the status follows the connected sites.
+        /// </summary>
+        public override void Process(Time currentTime)
+        {
+            if (_connectingTimeout.TimeoutBehavior == Timeout.Behavior.Inactive)
+            {
+                _connectingTimeout.ActivateTimeout(currentTime, Timeout.Behavior.Normal);
+            }
+
+            BusinessLogic.ProcessSubLogic(currentTime);
+
+            var connectedSites = BusinessLogic.GetConnectedSites();
+            if (ConnectionStatus == ConnectionStatus.Connecting &&
+                connectedSites != BusinessLogic.ConnectedSitesStatus.All &&
+                !_connectingTimeout.HasTimedOut(currentTime))
+            {
+                return;
+            }
+
+            var status = connectedSites == BusinessLogic.ConnectedSitesStatus.All ? ConnectionStatus.Connected
+                : connectedSites == BusinessLogic.ConnectedSitesStatus.Partially ? ConnectionStatus.PartiallyConnected
+                : ConnectionStatus.NoneConnected;
+            if (status == ConnectionStatus)
+            {
+                return;
+            }
+
+            ConnectionStatus = status;
+            BusinessLogic.RefreshConnectionStatus();
+        }
+
+        public override string ToString()
+        {
+            return "loggedIn";
+        }
+    }
+
+    internal class DisconnectingState : InternalState
+    {
+        public DisconnectingState(BusinessLogic businessLogic) : base(businessLogic, ConnectionStatus.Disconnecting)
+        {
+        }
+
+        protected override bool IsValidTransition(IInternalState newState)
+        {
+            return newState is LoggingInState;
+        }
+
+        public override void Process(Time currentTime)
+        {
+            BusinessLogic.ProcessDisconnecting();
+        }
+
+        public override string ToString()
+        {
+            return "disconnecting";
+        }
+    }
 }

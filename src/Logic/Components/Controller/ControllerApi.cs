@@ -439,7 +439,7 @@ namespace Shared.Client.Logic.Components.Controller
                 if (httpException.StatusCode == (int) HttpStatusCode.Unauthorized)
                 {
                     // Only a 401 body is parsed, to extract the RADIUS message shown to the user.
-                    var errorContract = Json.Serializer.ToObject<ControllerErrorContract>(httpException.Body);
+                    var errorContract = Utility.Json.Serializer.ToObject<ControllerErrorContract>(httpException.Body);
                     radiusError = errorContract.Message;
                 }
 

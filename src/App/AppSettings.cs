@@ -1,0 +1,7 @@
+namespace Shared.Client.App
+{
+    public class AppSettings
+    {
+        public bool AutoStart { get; set; }
+    }
+}

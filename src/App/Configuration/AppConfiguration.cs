@@ -1,0 +1,20 @@
+using System;
+using Shared.Client.App.Interfaces;
+
+namespace Shared.Client.App.Configuration
+{
+    /// <summary>
+    /// Storage and platform services of the client, rooted at one data folder.
+    /// </summary>
+    public class AppConfiguration
+    {
+        public ISettingsManager SettingsManager { get; }
+        public ISecureStorage SecureStorage { get; }
+        public IPlatformTools PlatformTools { get; }
+
+        public AppConfiguration(string dataFolder)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

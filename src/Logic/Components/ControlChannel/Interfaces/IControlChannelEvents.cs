@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
+{
+    public interface IControlChannelEvents
+    {
+        event ControlChannelClosedDelegate OnControlChannelClosed;
+    }
+}

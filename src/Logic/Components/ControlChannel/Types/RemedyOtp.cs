@@ -1,0 +1,23 @@
+using Shared.Client.Logic.Components.Remedy.Types;
+
+namespace Shared.Client.Logic.Components.ControlChannel.Types
+{
+    /// <summary>
+    /// Gateway request for a one-time password.
+    /// </summary>
+    public class RemedyOtp
+    {
+        public RemedyOtp(string message, RemedyProperties remedyProperties, string actionIdentifier)
+        {
+            Message = message;
+            RemedyProperties = remedyProperties;
+            ActionIdentifier = actionIdentifier;
+        }
+
+        public string Message { get; }
+
+        public RemedyProperties RemedyProperties { get; }
+
+        public string ActionIdentifier { get; }
+    }
+}

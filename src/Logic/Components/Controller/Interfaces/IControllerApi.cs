@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.Controller.Interfaces
+{
+    public interface IControllerApi
+    {
+    }
+}

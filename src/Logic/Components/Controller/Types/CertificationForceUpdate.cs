@@ -1,0 +1,8 @@
+namespace Shared.Client.Logic.Components.Controller.Types
+{
+    public enum CertificationForceUpdate
+    {
+        NoUpdate,
+        VpnCert
+    }
+}

@@ -1,0 +1,22 @@
+namespace Shared.Client.Logic.Components.Remedy.Types
+{
+    /// <summary>
+    /// A password given to satisfy a remedy. ToString leaves the password out.
+    /// </summary>
+    public class EnterPasswordInfo
+    {
+        public RemedyProperties RemedyProperties { get; }
+        public string Password { get; }
+
+        public EnterPasswordInfo(RemedyProperties remedyProperties, string password)
+        {
+            RemedyProperties = remedyProperties;
+            Password = password;
+        }
+
+        public override string ToString()
+        {
+            return $"RemedyProperties: [{RemedyProperties}]";
+        }
+    }
+}

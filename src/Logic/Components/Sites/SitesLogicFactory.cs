@@ -1,0 +1,35 @@
+using System;
+using Shared.Base.Stream.Interfaces;
+using Shared.Base.Types;
+using Shared.Client.Logic.Components.Remedy;
+using Shared.Client.Logic.Provider.Interfaces;
+
+namespace Shared.Client.Logic.Components.Sites
+{
+    public class SitesLogicFactory
+    {
+        private readonly ITextMessageCommunicationFactory _tunCommunicationFactory;
+        private readonly TimeoutSettings _timeoutSettings;
+        private readonly ITokenProvider _tokenProvider;
+        private readonly IUntrustedClaimsTokenConsumer _untrustedTokenConsumer;
+        private readonly ICertificateProvider _certificateProvider;
+
+        public SitesLogicFactory(ITextMessageCommunicationFactory tunCommunicationFactory,
+                                 TimeoutSettings timeoutSettings,
+                                 ITokenProvider tokenProvider,
+                                 IUntrustedClaimsTokenConsumer untrustedTokenConsumer,
+                                 ICertificateProvider certificateProvider)
+        {
+            _tunCommunicationFactory = tunCommunicationFactory;
+            _timeoutSettings = timeoutSettings;
+            _tokenProvider = tokenProvider;
+            _untrustedTokenConsumer = untrustedTokenConsumer;
+            _certificateProvider = certificateProvider;
+        }
+
+        public SitesLogic Create(ISiteStatusProvider siteStatusProvider, ActionLifeCycleLogic actionLifeCycleLogic)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

@@ -1,0 +1,38 @@
+using Shared.Client.Service.AppConnection.Contracts;
+using Shared.Debug;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions
+{
+    /// <summary>
+    /// Asks the user to sign in again at the SAML provider before the token runs out; any reply
+    /// starts the renewal.
+    /// </summary>
+    public class RenewSamlTokenAction : Action<LiveRenewSamlTokenContract>
+    {
+        public string ProviderName { get; }
+
+        public int TimeLeft { get; }
+
+        public RenewSamlTokenAction(string providerName, int timeLeft)
+        {
+            ProviderName = providerName;
+            TimeLeft = timeLeft;
+        }
+
+        internal override LiveRenewSamlTokenContract CreateContract()
+        {
+            Log.Debug("[Contract: renewSamlTokenAction]");
+            return new LiveRenewSamlTokenContract
+            {
+                ProviderName = ProviderName,
+                TimeLeft = TimeLeft
+            };
+        }
+
+        protected override void SubmitResponse(LiveRenewSamlTokenContract contract)
+        {
+            Log.Trace("[FeedTask: renewSamlTokenAction]");
+            Submit();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.Components.UserApproval
+{
+    public interface IUserApprovalLogic
+    {
+        void ShowUserApprovalIfNeeded();
+    }
+}

@@ -1,0 +1,46 @@
+using System;
+using Shared.Client.Logic.Components.Remedy.Types;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Types;
+
+namespace Shared.Client.Logic.IdentityProviders.Handler
+{
+    /// <summary>
+    /// Drives the sign-in steps of one identity provider.
+    /// </summary>
+    public abstract class ProviderHandler
+    {
+        public IdentityProvider Provider { get; }
+
+        protected ProviderHandler(IdentityProvider provider)
+        {
+            Provider = provider;
+        }
+
+        public virtual void CleanUp()
+        {
+        }
+
+        public virtual void CleanTokenRenewal()
+        {
+        }
+
+        /// <summary>
+        /// Obtains a new provider token and calls done when finished, with or without a token.
+        /// </summary>
+        public virtual void RenewToken(int timeLeft, Action done, bool useUi = true)
+        {
+            throw new NotImplementedException();
+        }
+
+        public virtual void DisplayErrorMessage(ErrorMessage error)
+        {
+            throw new NotImplementedException();
+        }
+
+        public virtual IRemedyAction CreateEnterPasswordAction(string message, RemedyProperties remedyProperties)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Shared.Client.Logic
+{
+    public enum LogicStatus
+    {
+        Idle,
+        Busy,
+        Working
+    }
+}

@@ -1,0 +1,22 @@
+using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Tokens;
+
+namespace Shared.Client.Logic.Provider.Interfaces
+{
+    /// <summary>
+    /// Holds the controller CA certificate and the client's VPN certificate.
+    /// </summary>
+    public interface ICertificateProvider
+    {
+        string CaCertificate { get; set; }
+
+        CertificationForceUpdate CertificationForceUpdate { get; set; }
+
+        bool RetrieveVpnCertificate(IVpnCertificateFetcher fetcher, ClaimsToken claimsToken,
+            ISecureStorage secureStorage, string certificateName);
+
+        void RemoveClientCertificate(ControllerUrl controllerUrl);
+    }
+}

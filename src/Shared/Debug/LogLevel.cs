@@ -1,0 +1,11 @@
+namespace Shared.Debug
+{
+    public enum LogLevel
+    {
+        Trace,
+        Debug,
+        Info,
+        Warn,
+        Error
+    }
+}

@@ -1,0 +1,29 @@
+using System;
+using Shared.Debug;
+
+namespace Shared.Utility.Thread
+{
+    public static class LongThread
+    {
+        /// <summary>
+        /// Runs action on a new named background thread; an exception it throws is logged.
+        /// </summary>
+        public static void Run(Action action, string name)
+        {
+            var thread = new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception e)
+                {
+                    Log.Error($"Unhandled exception in thread '{name}': {e}");
+                }
+            });
+            thread.Name = name;
+            thread.IsBackground = true;
+            thread.Start();
+        }
+    }
+}

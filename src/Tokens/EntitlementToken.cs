@@ -1,0 +1,16 @@
+using System;
+
+namespace Shared.Client.Tokens
+{
+    public class EntitlementToken
+    {
+        /// <summary>
+        /// The signed token as received from the controller.
+        /// </summary>
+        public string Raw { get; set; }
+
+        public string TokenId { get; set; }
+        public DateTime Expires { get; set; }
+        public EntitlementSiteInfo SiteInfo { get; set; }
+    }
+}
