@@ -1,41 +1,56 @@
-using System;
+using System.Reflection;
+using Newtonsoft.Json.Linq;
 using Shared.Base.Stream.Interfaces;
+using Shared.Communication.JsonRpc;
 using Shared.Communication.JsonRpc.Interfaces;
+using Shared.Communication.Rpc;
 
 namespace Shared.Communication.SimpleSync
 {
     /// <summary>
-    /// Serves rpc over communication and pushes saved state to the peer.
+    /// A JSON-RPC connection that also keeps the peer's copy of a state object: Save sends the
+    /// object as a 'save' message, and a 'save' received is raised on the SimpleSyncRpc service.
     /// </summary>
-    public class SimpleSyncConnection : IDisposable
+    public class SimpleSyncConnection : JsonRpcConnection
     {
-        private readonly IJsonRpcService _rpc;
-        private readonly ITextMessageCommunication _communication;
+        private const long NotAllowed = -32001;
+        private const string SaveMethod = "save";
+
         private readonly bool _isMainConnection;
 
         public SimpleSyncConnection(IJsonRpcService rpc, ITextMessageCommunication communication, bool isMainConnection)
+            : base(rpc, communication)
         {
-            _rpc = rpc;
-            _communication = communication;
             _isMainConnection = isMainConnection;
-        }
-
-        /// <summary>
-        /// Runs the connection; returns when it closes.
-        /// </summary>
-        public void Start()
-        {
-            throw new NotImplementedException();
         }
 
         public void Save(object data, string path)
         {
-            throw new NotImplementedException();
+            Notify(SaveMethod, new JObject
+            {
+                ["data"] = data == null ? JValue.CreateNull() : JToken.FromObject(data),
+                ["path"] = path
+            });
         }
 
-        public void Dispose()
+        protected override bool TryHandleInternal(string method, JToken parameters)
         {
-            throw new NotImplementedException();
+            if (method != SaveMethod)
+            {
+                return false;
+            }
+
+            (Service as SimpleSyncRpc)?.RaiseSave(parameters?["data"] as JContainer);
+            return true;
+        }
+
+        protected override void CheckAllowed(MethodInfo method)
+        {
+            var attribute = method.GetCustomAttribute<AllowOnlyOnMainConnectionAttribute>();
+            if (attribute != null && attribute.OnlyMain && !_isMainConnection)
+            {
+                throw new RpcException(new RpcError(NotAllowed, $"'{method.Name}' is allowed only on the main connection."));
+            }
         }
     }
 }

@@ -5,17 +5,16 @@ using Shared.Communication.JsonRpc.Interfaces;
 namespace Shared.Communication.SimpleSync
 {
     /// <summary>
-    /// Base of the RPC services a SimpleSyncConnection serves.
+    /// Base of the services that a SimpleSyncConnection calls; OnSave receives the state object the
+    /// peer saved.
     /// </summary>
     public class SimpleSyncRpc : IJsonRpcService
     {
-        public SimpleSyncRpc()
-        {
-        }
-
-        /// <summary>
-        /// Raised with the root object each time the peer saves its state.
-        /// </summary>
         public event Action<JContainer> OnSave;
+
+        internal void RaiseSave(JContainer data)
+        {
+            OnSave?.Invoke(data);
+        }
     }
 }
