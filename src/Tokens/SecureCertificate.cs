@@ -1,3 +1,5 @@
+using Newtonsoft.Json;
+
 namespace Shared.Client.Tokens
 {
     /// <summary>
@@ -5,7 +7,19 @@ namespace Shared.Client.Tokens
     /// </summary>
     public class SecureCertificate
     {
+        /// <summary>
+        /// The certificate's thumbprint.
+        /// </summary>
+        [JsonProperty("id")]
         public string Id { get; set; }
+
+        [JsonProperty("name")]
         public string Name { get; set; }
+
+        /// <summary>
+        /// The certificate with its private key, as base64 of PKCS#12 without a password.
+        /// </summary>
+        [JsonProperty("pkcs12")]
+        public string Pkcs12 { get; set; }
     }
 }

@@ -1,4 +1,4 @@
-using System;
+using System.IO;
 using Shared.Client.App.Interfaces;
 
 namespace Shared.Client.App.Configuration
@@ -14,7 +14,10 @@ namespace Shared.Client.App.Configuration
 
         public AppConfiguration(string dataFolder)
         {
-            throw new NotImplementedException();
+            Directory.CreateDirectory(dataFolder);
+            SettingsManager = new SettingsManager(Path.Combine(dataFolder, "settings.json"));
+            SecureStorage = new SecureStorage(Path.Combine(dataFolder, "secure-storage.json"));
+            PlatformTools = new PlatformTools();
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Shared.Client.Tokens;
 
 namespace Shared.Client.App.Interfaces
@@ -5,6 +6,12 @@ namespace Shared.Client.App.Interfaces
     public interface ISecureStorage
     {
         void Wipe();
+
+        /// <summary>
+        /// Null when no credentials are stored.
+        /// </summary>
+        Credentials FetchCredentials();
+        void StoreCredentials(Credentials credentials);
         void RemoveCredentials();
 
         /// <summary>
@@ -12,16 +19,28 @@ namespace Shared.Client.App.Interfaces
         /// </summary>
         SecureCertificate FetchClientCertificate(string certificateName);
 
+        void StoreClientCertificate(SecureCertificate certificate);
+        void RemoveClientCertificate(string certificateName);
+        List<string> ClientCertificateNames();
+
         string FetchOnBoardingCookie(string key);
         void StoreOnBoardingCookie(string key, string cookie);
+
+        /// <summary>
+        /// Null when no CA certificate is stored for the controller host.
+        /// </summary>
+        string FetchCaCertificate(string controllerHost);
+        void StoreCaCertificate(string controllerHost, string caCertificate);
 
         /// <summary>
         /// Null when no successor CA certificate is stored for the controller host.
         /// </summary>
         string FetchNextCaCertificate(string controllerHost);
+        void StoreNextCaCertificate(string controllerHost, string caCertificate);
 
         /// <summary>
-        /// Moves the entries keyed by the old on-boarding prefix to the new one.
+        /// Makes the next CA certificate of the host its CA certificate and moves the on-boarding
+        /// cookies keyed by the old prefix to the new one.
         /// </summary>
         void MigrateNextCaCertificate(string controllerHost, string oldOnBoardingPrefix, string newOnBoardingPrefix);
     }

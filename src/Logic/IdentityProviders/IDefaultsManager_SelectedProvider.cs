@@ -1,21 +1,40 @@
-using System;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Shared.Client.App.Interfaces;
 
 namespace Shared.Client.Logic.IdentityProviders
 {
     /// <summary>
-    /// Reads and writes the provider selected last, kept in the settings.
+    /// Reads and writes the provider selected last, kept in the settings as JSON.
     /// </summary>
     public static class IDefaultsManager_SelectedProvider
     {
+        /// <summary>
+        /// Null when none was selected or the saved one cannot be read.
+        /// </summary>
         public static IdentityProvider GetSelectedProvider(ISettingsManager settingsManager)
         {
-            throw new NotImplementedException();
+            var json = settingsManager.SelectedProvider;
+            if (string.IsNullOrEmpty(json))
+            {
+                return null;
+            }
+            try
+            {
+                return IdentityProviderReader.Read(JObject.Parse(json));
+            }
+            catch (JsonException)
+            {
+                return null;
+            }
         }
 
+        /// <summary>
+        /// A null provider clears the selection.
+        /// </summary>
         public static void SetSelectedProvider(ISettingsManager settingsManager, IdentityProvider provider)
         {
-            throw new NotImplementedException();
+            settingsManager.SelectedProvider = provider == null ? null : JsonConvert.SerializeObject(provider);
         }
     }
 }

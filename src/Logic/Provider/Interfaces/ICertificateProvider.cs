@@ -18,5 +18,10 @@ namespace Shared.Client.Logic.Provider.Interfaces
             ISecureStorage secureStorage, string certificateName);
 
         void RemoveClientCertificate(ControllerUrl controllerUrl);
+
+        /// <summary>
+        /// Makes that controller the one whose CA certificate is loaded and stored.
+        /// </summary>
+        void UseController(ControllerUrl controllerUrl);
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using Shared.Client.Logic.Components.Controller.Types;
 
 namespace Shared.Client.Logic.Components.Controller.Factory
@@ -11,7 +10,7 @@ namespace Shared.Client.Logic.Components.Controller.Factory
         public IControllerFetcher CreateControllerFetcher(int apiVersion, ControllerUrl controllerUrl, string caCertificate,
             int connectionTimeout)
         {
-            throw new NotImplementedException();
+            return new ControllerFetcher(apiVersion, controllerUrl, caCertificate, connectionTimeout);
         }
     }
 }
