@@ -25,6 +25,8 @@ namespace Shared.Client.App
         private string _selectedProvider;
         [JsonProperty("deviceId")]
         private string _deviceId;
+        [JsonProperty("pendingVersionUpdate")]
+        private string _pendingVersionUpdate;
         [JsonProperty("uiPort")]
         private int _uiPort = DefaultUiPort;
         [JsonProperty("timeouts", ObjectCreationHandling = ObjectCreationHandling.Replace)]
@@ -69,6 +71,12 @@ namespace Shared.Client.App
             set => Change(() => _deviceId = value);
         }
 
+        public string PendingVersionUpdate
+        {
+            get => _pendingVersionUpdate;
+            set => Change(() => _pendingVersionUpdate = value);
+        }
+
         /// <summary>
         /// Back to the defaults; the file is removed.
         /// </summary>
@@ -77,7 +85,7 @@ namespace Shared.Client.App
             lock (_lock)
             {
                 _autoStart = _hasUserApproval = false;
-                _controllerUrl = _selectedProvider = _deviceId = null;
+                _controllerUrl = _selectedProvider = _deviceId = _pendingVersionUpdate = null;
                 _uiPort = DefaultUiPort;
                 _timeoutSettings = new TimeoutSettings();
                 JsonFile.Delete(_path);

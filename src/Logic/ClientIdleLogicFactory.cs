@@ -1,20 +1,25 @@
-using System;
 using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Ui;
 
 namespace Shared.Client.Logic
 {
     public class ClientIdleLogicFactory
     {
         private readonly ControllerApi _controllerApi;
+        private readonly ActionCenter _actionCenter;
 
-        public ClientIdleLogicFactory(ControllerApi controllerApi)
+        public ClientIdleLogicFactory(ControllerApi controllerApi, ActionCenter actionCenter)
         {
             _controllerApi = controllerApi;
+            _actionCenter = actionCenter;
         }
 
+        /// <summary>
+        /// The timeout is the controller's, from the sign-in that came just before.
+        /// </summary>
         public IClientIdleLogic Create()
         {
-            throw new NotImplementedException();
+            return new ClientIdleLogic(_actionCenter, _controllerApi.InactivityTimeoutMinutes);
         }
     }
 }

@@ -28,6 +28,12 @@ namespace Shared.Client.App.Interfaces
         /// </summary>
         string DeviceId { get; set; }
 
+        /// <summary>
+        /// The version that was running when a client update was handed to the installer; null
+        /// when no update is pending.
+        /// </summary>
+        string PendingVersionUpdate { get; set; }
+
         void Wipe();
     }
 }

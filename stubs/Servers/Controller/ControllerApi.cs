@@ -191,6 +191,11 @@ namespace Stubs.Servers.Controller
                 throw new ApiException(401, "Authentication failed.");
             }
 
+            if (_standIn.SecondFactors.IsRemoved(user.Username))
+            {
+                throw new ApiException(401, "The sessions of this user were removed.");
+            }
+
             var deviceId = Text(body, "deviceId", false) ?? "";
             var cookie = Text(body, "onBoardingCookie", false);
             lock (_lock)
@@ -350,13 +355,39 @@ namespace Stubs.Servers.Controller
         {
             var claims = Authenticate(request);
             CheckProvider(body);
-            if (Flag(body, "push") || Flag(body, "fido2"))
+            var username = claims["sub"].GetValue<string>();
+            var factors = _standIn.SecondFactors;
+            if (Flag(body, "push"))
             {
-                throw new ApiException(400, "Only TOTP codes are supported.");
+                if (!factors.HasPush(username) || !factors.WaitForPush(username))
+                {
+                    throw new ApiException(401, "The push was denied or not answered in time.");
+                }
+            }
+            else if (Flag(body, "fido2"))
+            {
+                if (!factors.CheckAssertion(username, Text(body, "state", false), Text(body, "otp", false)))
+                {
+                    throw new ApiException(401, "The security key's answer to the challenge is not valid.");
+                }
+            }
+            else
+            {
+                CheckTotp(username, Text(body, "otp", true));
             }
 
-            var username = claims["sub"].GetValue<string>();
-            var otp = Text(body, "otp", true);
+            var changes = new Dictionary<string, JsonNode> { ["otp"] = true };
+            var suffix = Text(body, "claimSuffix", false);
+            if (suffix != null)
+            {
+                changes["otp" + suffix] = true;
+            }
+
+            return new { claimsToken = Renew(claims, changes) };
+        }
+
+        private void CheckTotp(string username, string otp)
+        {
             lock (_lock)
             {
                 _otpSecrets.TryGetValue(username, out var secret);
@@ -377,22 +408,20 @@ namespace Stubs.Servers.Controller
                     _pendingSeeds.Remove(username);
                 }
             }
-
-            var changes = new Dictionary<string, JsonNode> { ["otp"] = true };
-            var suffix = Text(body, "claimSuffix", false);
-            if (suffix != null)
-            {
-                changes["otp" + suffix] = true;
-            }
-
-            return new { claimsToken = Renew(claims, changes) };
         }
 
         private object OtpSeed(HttpRequest request, JsonObject body)
         {
             var claims = Authenticate(request);
             CheckProvider(body);
-            var user = CheckPassword(claims["sub"].GetValue<string>(), Text(body, "password", true));
+            var username = claims["sub"].GetValue<string>();
+            var enrolled = Enrolled(username);
+            if (enrolled != null)
+            {
+                return new { secret = (string)null, barcode = (string)null, otpAuthUrl = enrolled };
+            }
+
+            var user = CheckPassword(username, Text(body, "password", true));
             if (user == null)
             {
                 throw new ApiException(401, "Wrong password.");
@@ -405,6 +434,32 @@ namespace Stubs.Servers.Controller
             }
 
             return Seed(user.Username, secret);
+        }
+
+        /// <summary>
+        /// For a user who has a second factor: otpauth://&lt;kind&gt;/… naming it, with a new
+        /// one-time challenge for a security key; null for a user who must enrol.
+        /// </summary>
+        private string Enrolled(string username)
+        {
+            var label = "Stand-in%20Controller:" + Uri.EscapeDataString(username);
+            var factors = _standIn.SecondFactors;
+            if (factors.HasSecurityKey(username))
+            {
+                var (challenge, credential) = factors.NewChallenge(username);
+                return $"otpauth://fido2/{label}?challenge={challenge}&credential={Uri.EscapeDataString(credential)}" +
+                       $"&rp={SecondFactors.RelyingParty}";
+            }
+
+            if (factors.HasPush(username))
+            {
+                return $"otpauth://push/{label}";
+            }
+
+            lock (_lock)
+            {
+                return _otpSecrets.ContainsKey(username) ? $"otpauth://totp/{label}" : null;
+            }
         }
 
         private static object Seed(string username, string secret)
@@ -526,7 +581,8 @@ namespace Stubs.Servers.Controller
             var header = request.Headers.Authorization.ToString();
             var claims = header.StartsWith("Bearer ", StringComparison.Ordinal) ? Jwt.Verify(header.Substring(7).Trim(), TrustedKeys()) : null;
             // Entitlement tokens (with "site") and SAML responses (with "aud") are signed by the same key.
-            if (claims == null || claims["site"] != null || claims["aud"] != null || FindUser(claims["sub"]?.GetValue<string>()) == null)
+            if (claims == null || claims["site"] != null || claims["aud"] != null || FindUser(claims["sub"]?.GetValue<string>()) == null ||
+                _standIn.SecondFactors.IsRemoved(claims["sub"].GetValue<string>()))
             {
                 throw new ApiException(401, "A valid claims token is required.");
             }

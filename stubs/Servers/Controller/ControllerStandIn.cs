@@ -30,6 +30,11 @@ namespace Stubs.Servers.Controller
         private WebApplication _app;
 
         public StubsConfig Config { get; }
+
+        /// <summary>
+        /// Push approvals, security keys and removed sessions.
+        /// </summary>
+        public SecondFactors SecondFactors { get; } = new SecondFactors();
         public Uri Url { get; private set; }
         public string CaCertificatePem => CurrentCa.CertificatePem;
         public string NextCaCertificatePem => NextCa.CertificatePem;
