@@ -1,9 +1,14 @@
 // Part of the stand-ins for the servers the client talks to: the controller (the server that
-// authenticates users and issues tokens and VPN certificates) and, later, the gateway; not the
-// product. Usage: dotnet run --project stubs/Servers -- [stubs/stubs.json]
+// authenticates users and issues tokens and VPN certificates) and the gateways of each site;
+// not the product. Usage: dotnet run --project stubs/Servers -- [stubs/stubs.json]
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using Stubs.Servers.Controller;
+using Stubs.Servers.Gateway;
 
 namespace Stubs.Servers
 {
@@ -16,7 +21,18 @@ namespace Stubs.Servers
             using var controller = ControllerStandIn.Start(config, config.Controller.Port);
             Console.WriteLine($"Controller stand-in on {controller.Url}");
             Console.WriteLine($"Controller CA fingerprint (SHA-256): {controller.CaFingerprint}");
-            Console.WriteLine("Commands: rotate-ca; end with Ctrl+D or Ctrl+C.");
+            var gateways = new List<GatewayStandIn>();
+            foreach (var site in config.Sites)
+            {
+                foreach (var gateway in site.Gateways)
+                {
+                    gateways.Add(GatewayStandIn.Start(controller, site, gateway, gateway.Port));
+                    Console.WriteLine($"Gateway stand-in '{gateway.Name}' of site '{site.Name}' on 127.0.0.1:{gateway.Port}");
+                }
+            }
+
+            Console.WriteLine("Commands: rotate-ca; <site> drop; <site> <method> <json params> (a gateway notification);");
+            Console.WriteLine("end with Ctrl+D or Ctrl+C.");
 
             string line;
             while ((line = Console.ReadLine()) != null)
@@ -30,12 +46,47 @@ namespace Stubs.Servers
                         Console.WriteLine($"Controller CA rotated; fingerprint (SHA-256): {controller.CaFingerprint}");
                         break;
                     default:
-                        Console.WriteLine($"Unknown command '{line.Trim()}'. Commands: rotate-ca");
+                        GatewayCommand(gateways, line.Trim());
                         break;
                 }
             }
 
+            gateways.ForEach(gateway => gateway.Dispose());
+
             return 0;
+        }
+
+        /// <summary>
+        /// `<site> drop` closes the site's tunnels; `<site> <method> <json params>` sends that
+        /// notification to the site's logged-in clients.
+        /// </summary>
+        private static void GatewayCommand(List<GatewayStandIn> gateways, string line)
+        {
+            var parts = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+            var siteGateways = gateways.Where(gateway => gateway.Site.Name == parts[0]).ToList();
+            if (parts.Length < 2 || siteGateways.Count == 0)
+            {
+                Console.WriteLine($"Unknown command '{line}'. Commands: rotate-ca; <site> drop; <site> <method> <json params>");
+                return;
+            }
+
+            if (parts[1] == "drop")
+            {
+                siteGateways.ForEach(gateway => gateway.DropConnections());
+                Console.WriteLine($"Tunnels of site '{parts[0]}' dropped.");
+                return;
+            }
+
+            try
+            {
+                var parameters = parts.Length > 2 ? JsonNode.Parse(parts[2]) : null;
+                var sent = siteGateways.Sum(gateway => gateway.Notify(parts[1], parameters));
+                Console.WriteLine($"'{parts[1]}' sent to {sent} client(s) of site '{parts[0]}'.");
+            }
+            catch (JsonException e)
+            {
+                Console.WriteLine($"Bad JSON params: {e.Message}");
+            }
         }
     }
 }

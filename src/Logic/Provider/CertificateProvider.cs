@@ -23,6 +23,7 @@ namespace Shared.Client.Logic.Provider
         private readonly ISecureStorage _secureStorage;
         private string _controllerHost;
         private string _caCertificate;
+        private string _vpnCertificateName;
 
         public CertificateProvider(ISecureStorage secureStorage)
         {
@@ -30,6 +31,12 @@ namespace Shared.Client.Logic.Provider
         }
 
         public CertificationForceUpdate CertificationForceUpdate { get; set; }
+
+        /// <summary>
+        /// Read from secure storage under the name of the last successful retrieval.
+        /// </summary>
+        public string VpnCertificatePkcs12 =>
+            _vpnCertificateName == null ? null : _secureStorage.FetchClientCertificate(_vpnCertificateName)?.Pkcs12;
 
         /// <summary>
         /// PEM; null until known. Set while a controller is in use, it is stored for that host.
@@ -68,6 +75,7 @@ namespace Shared.Client.Logic.Provider
             if (stored != null && CertificationForceUpdate != CertificationForceUpdate.VpnCert && IsUsable(stored))
             {
                 Log.Info($"Reusing the stored VPN certificate '{certificateName}'.");
+                _vpnCertificateName = certificateName;
                 return true;
             }
 
@@ -88,6 +96,7 @@ namespace Shared.Client.Logic.Provider
                     }
                 }
                 CertificationForceUpdate = CertificationForceUpdate.NoUpdate;
+                _vpnCertificateName = certificateName;
                 Log.Info($"New VPN certificate '{certificateName}' stored.");
                 return true;
             }

@@ -642,7 +642,7 @@ namespace Shared.Proxy
                         // follow after this fragment. Byte 4 holds the subtype of the whole
                         // message and byte 5 its compression.
                         uint fragmentDataLength = GetUInt32(packet, CTRL_MSG_HDR_SIZE + 2);
-                        uint fragmentLength = (uint)(length - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                        uint fragmentLength = (uint)(len - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
                         // A position of zero means no reassembly is in progress, so this fragment
                         // opens a new message and fixes its subtype, compression and total length.
                         if (fragmentPacketPos == 0)

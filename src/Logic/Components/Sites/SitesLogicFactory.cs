@@ -1,7 +1,8 @@
-using System;
 using Shared.Base.Stream.Interfaces;
 using Shared.Base.Types;
+using Shared.Client.Logic.Components.Gateway.Factory;
 using Shared.Client.Logic.Components.Remedy;
+using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 
 namespace Shared.Client.Logic.Components.Sites
@@ -27,9 +28,11 @@ namespace Shared.Client.Logic.Components.Sites
             _certificateProvider = certificateProvider;
         }
 
-        public SitesLogic Create(ISiteStatusProvider siteStatusProvider, ActionLifeCycleLogic actionLifeCycleLogic)
+        public SitesLogic Create(SiteStatusProvider siteStatusProvider, ActionLifeCycleLogic actionLifeCycleLogic)
         {
-            throw new NotImplementedException();
+            var gatewayLogicFactory = new GatewayLogicFactory(_tunCommunicationFactory, _timeoutSettings, _tokenProvider,
+                _untrustedTokenConsumer, _certificateProvider, siteStatusProvider, actionLifeCycleLogic);
+            return new SitesLogic(siteStatusProvider, gatewayLogicFactory);
         }
     }
 }

@@ -1,4 +1,4 @@
-using System;
+using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Proxy;
 
@@ -15,9 +15,9 @@ namespace Shared.Client.Logic.Components.TunDriver
             _certificateProvider = certificateProvider;
         }
 
-        public TunDriverLogic Create(ISiteStatusProvider siteStatusProvider)
+        public TunDriverLogic Create(SiteStatusProvider siteStatusProvider)
         {
-            throw new NotImplementedException();
+            return new TunDriverLogic(_proxyTunDevice, _certificateProvider, siteStatusProvider);
         }
     }
 }

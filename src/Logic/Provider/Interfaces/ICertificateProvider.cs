@@ -14,6 +14,11 @@ namespace Shared.Client.Logic.Provider.Interfaces
 
         CertificationForceUpdate CertificationForceUpdate { get; set; }
 
+        /// <summary>
+        /// The VPN certificate last retrieved, with its key, as base64 PKCS#12; null when none.
+        /// </summary>
+        string VpnCertificatePkcs12 { get; }
+
         bool RetrieveVpnCertificate(IVpnCertificateFetcher fetcher, ClaimsToken claimsToken,
             ISecureStorage secureStorage, string certificateName);
 

@@ -1,9 +1,12 @@
 using System;
 using Shared.Base.Stream.Interfaces;
+using Shared.Communication.JsonRpc;
+using Shared.Utility.Thread;
 using Shared.Client.Logic.Components.ControlChannel.Factory.Interfaces;
 using Shared.Client.Logic.Components.ControlChannel.Interfaces;
 using Shared.Client.Logic.Components.Gateway.Interfaces;
 using Shared.Client.Logic.Components.Remedy.Interfaces;
+using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 
 namespace Shared.Client.Logic.Components.ControlChannel.Factory
@@ -19,6 +22,7 @@ namespace Shared.Client.Logic.Components.ControlChannel.Factory
         private readonly ITokenProvider _tokenProvider;
         private readonly ICertificateProvider _certificateProvider;
         private readonly int _connectionTimeout;
+        private ControlChannelReceiver _receiver;
 
         public ControlChannelFactory(int apiVersion,
                                      string siteName,
@@ -45,14 +49,36 @@ namespace Shared.Client.Logic.Components.ControlChannel.Factory
 
         public Uri ControlChannelUrl { get; }
 
+        /// <summary>
+        /// Detaches the receiver of the last client made; the client itself is disposed by its
+        /// owner.
+        /// </summary>
         public void CleanUp()
         {
-            throw new NotImplementedException();
+            _receiver?.Dispose();
+            _receiver = null;
         }
 
+        /// <summary>
+        /// Opens the site's control channel (IOException while its tunnel is not up) and runs the
+        /// JSON-RPC receive loop on its own thread; gateway notifications go to the remedy
+        /// consumer and the token provider.
+        /// </summary>
         public IControlChannelClient CreateControlChannelClient(IGatewayLogic gatewayLogic)
         {
-            throw new NotImplementedException();
+            var channel = _tunCommunicationFactory.Create(_siteName);
+            var service = new ControlChannelClientRpcService();
+            var rpc = new JsonRpcConnection(service, channel);
+            var debugString = $"{_siteName}/{_gatewayName}";
+
+            CleanUp();
+            _receiver = new ControlChannelReceiver(debugString, service, _remedyConsumer, _tokenProvider);
+            var client = new ControlChannelClient(rpc, service, _apiVersion);
+            LongThread.Run(rpc.Start, "Control channel " + debugString);
+            var statusProvider = _siteStatusProvider as SiteStatusProvider;
+            return statusProvider == null
+                ? (IControlChannelClient) client
+                : new LoginReportingClient(client, loggedIn => statusProvider.ReportGatewayLogin(_siteName, _gatewayName, loggedIn));
         }
     }
 }
