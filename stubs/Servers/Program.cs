@@ -31,7 +31,7 @@ namespace Stubs.Servers
                 }
             }
 
-            Console.WriteLine("Commands: rotate-ca; <site> drop; <site> <method> <json params> (a gateway notification);");
+            Console.WriteLine("Commands: rotate-ca; " + ControllerConsole.Usage + "; <site> drop; <site> <method> <json params> (a gateway notification);");
             Console.WriteLine("end with Ctrl+D or Ctrl+C.");
 
             string line;
@@ -46,7 +46,11 @@ namespace Stubs.Servers
                         Console.WriteLine($"Controller CA rotated; fingerprint (SHA-256): {controller.CaFingerprint}");
                         break;
                     default:
-                        GatewayCommand(gateways, line.Trim());
+                        if (!ControllerConsole.Run(controller, line, Console.Out))
+                        {
+                            GatewayCommand(gateways, line.Trim());
+                        }
+
                         break;
                 }
             }
