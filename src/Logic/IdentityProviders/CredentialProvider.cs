@@ -1,4 +1,3 @@
-using System;
 using Newtonsoft.Json;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.IdentityProviders.Handler;
@@ -31,7 +30,7 @@ namespace Shared.Client.Logic.IdentityProviders
 
         public override ProviderHandler CreateHandler(IActionCenterProvider actionCenterProvider, ProviderHandlerFactory factory)
         {
-            throw new NotImplementedException();
+            return new CredentialsHandler(this, actionCenterProvider);
         }
     }
 }

@@ -1,8 +1,8 @@
-using System;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.IdentityProviders.Handler;
+using Shared.Client.Logic.Provider.Interfaces;
 
 namespace Shared.Client.Logic.Components.Login
 {
@@ -12,19 +12,25 @@ namespace Shared.Client.Logic.Components.Login
         private readonly IActionCenterProvider _actionCenterProvider;
         private readonly ProviderHandlerFactory _providerHandlerFactory;
         private readonly ISettingsManager _settingsManager;
+        private readonly ICertificateProvider _certificateProvider;
+        private readonly ISecureStorage _secureStorage;
 
         public LoginLogicFactory(ControllerApi controllerApi, IActionCenterProvider actionCenterProvider,
-            ProviderHandlerFactory providerHandlerFactory, ISettingsManager settingsManager)
+            ProviderHandlerFactory providerHandlerFactory, ISettingsManager settingsManager,
+            ICertificateProvider certificateProvider, ISecureStorage secureStorage)
         {
             _controllerApi = controllerApi;
             _actionCenterProvider = actionCenterProvider;
             _providerHandlerFactory = providerHandlerFactory;
             _settingsManager = settingsManager;
+            _certificateProvider = certificateProvider;
+            _secureStorage = secureStorage;
         }
 
         public LoginLogic Create(LoginData loginData, bool shouldAutoLogin, string encodedMimeUrl)
         {
-            throw new NotImplementedException();
+            return new LoginLogic(loginData, shouldAutoLogin, encodedMimeUrl, _controllerApi, _actionCenterProvider,
+                _providerHandlerFactory, _settingsManager, _certificateProvider, _secureStorage);
         }
     }
 }
