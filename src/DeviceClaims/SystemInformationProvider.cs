@@ -6,10 +6,6 @@ using Shared.Client.DeviceClaims.Interfaces;
 
 namespace Shared.Client.DeviceClaims
 {
-    /// <summary>
-    /// This device as the controller sees it. The device id is kept in the settings; the first
-    /// read gives a new one.
-    /// </summary>
     public class SystemInformationProvider : ISystemInformationProvider
     {
         private readonly ISettingsManager _settingsManager;

@@ -14,11 +14,6 @@ using Shared.Http.Exceptions;
 
 namespace Shared.Client.DeviceClaims
 {
-    /// <summary>
-    /// Answers the controller's device claims: the on-demand claims from what the device knows
-    /// about itself, and one claim per device script, whose trimmed output is the value. Scripts
-    /// are kept by checksum, so each is downloaded once.
-    /// </summary>
     public class UntrustedClaimsHandler : IUntrustedClaimsHandler, IUntrustedClaimsTokenConsumer
     {
         private const int ScriptTimeoutMilliseconds = 10000;
@@ -89,10 +84,6 @@ namespace Shared.Client.DeviceClaims
             }
         }
 
-        /// <summary>
-        /// Keeps only scripts whose content matches their checksum. A failed download leaves the
-        /// scripts out of this update.
-        /// </summary>
         private void Download(List<string> missing, Func<IEnumerable<string>, List<DeviceScriptFileContract>> downloadScripts)
         {
             if (missing.Count == 0)
@@ -125,9 +116,6 @@ namespace Shared.Client.DeviceClaims
             return Convert.ToHexString(hash).ToLowerInvariant();
         }
 
-        /// <summary>
-        /// Null when the script fails, exits non-zero or runs too long.
-        /// </summary>
         private static string Run(DeviceScriptFileContract script)
         {
             var file = Path.GetTempFileName();

@@ -7,11 +7,6 @@ using Shared.Debug;
 
 namespace Shared.Client.Logic
 {
-    /// <summary>
-    /// Raises OnTrigger once, when no UI request has come for the controller's inactivity timeout
-    /// (0: never). UI requests are the action center's UI events and every answer to a pending
-    /// task.
-    /// </summary>
     public class ClientIdleLogic : IClientIdleLogic
     {
         public event Action OnTrigger;
@@ -41,9 +36,6 @@ namespace Shared.Client.Logic
             _actionCenter.OnConfirmVersionUpdateInvoked += Touch;
         }
 
-        /// <summary>
-        /// Once nobody listens any more (the session ended), the action center is let go.
-        /// </summary>
         private void Touch()
         {
             _activity = true;
@@ -88,9 +80,6 @@ namespace Shared.Client.Logic
             OnTrigger?.Invoke();
         }
 
-        /// <summary>
-        /// A task answered by the UI counts as a request.
-        /// </summary>
         private void WatchPendingActions()
         {
             var pending = new HashSet<IAction>(_actionCenter.GetPendingConsumerActions());

@@ -14,9 +14,6 @@ namespace Shared.Client.Logic
             _actionCenter = actionCenter;
         }
 
-        /// <summary>
-        /// The timeout is the controller's, from the sign-in that came just before.
-        /// </summary>
         public IClientIdleLogic Create()
         {
             return new ClientIdleLogic(_actionCenter, _controllerApi.InactivityTimeoutMinutes);

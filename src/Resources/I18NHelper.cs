@@ -6,10 +6,6 @@ using Newtonsoft.Json;
 
 namespace Shared.Client.Resources
 {
-    /// <summary>
-    /// Looks up user-facing strings in the tables embedded as "Strings.&lt;lang&gt;.json". English is
-    /// the fallback for a missing language and for keys a language lacks.
-    /// </summary>
     public static class I18NHelper
     {
         private const string DefaultLanguage = "en";
@@ -17,9 +13,6 @@ namespace Shared.Client.Resources
         private static Dictionary<string, string> _defaultTable;
         private static Dictionary<string, string> _table;
 
-        /// <summary>
-        /// "de-DE" or "de_DE" selects de.json; a locale without a table selects English.
-        /// </summary>
         public static void SetLanguageFromLocale(string locale)
         {
             var language = LanguageOf(locale);
@@ -31,9 +24,6 @@ namespace Shared.Client.Resources
             }
         }
 
-        /// <summary>
-        /// Returns the text for key, or key itself when no table has it.
-        /// </summary>
         public static string Localize(string key)
         {
             if (key == null)

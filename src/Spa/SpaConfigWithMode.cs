@@ -2,9 +2,6 @@ using Newtonsoft.Json;
 
 namespace Shared.Client.Spa
 {
-    /// <summary>
-    /// Single-packet-authorization settings a site's gateways expect.
-    /// </summary>
     public class SpaConfigWithMode
     {
         [JsonProperty("mode")]

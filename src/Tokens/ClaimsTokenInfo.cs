@@ -2,9 +2,6 @@ using System;
 
 namespace Shared.Client.Tokens
 {
-    /// <summary>
-    /// The readable claims of a claims token.
-    /// </summary>
     public class ClaimsTokenInfo
     {
         public string TokenId { get; set; }

@@ -4,9 +4,6 @@ namespace Shared.Client.Tokens
 {
     public class EntitlementToken
     {
-        /// <summary>
-        /// The signed token as received from the controller.
-        /// </summary>
         public string Raw { get; set; }
 
         public string TokenId { get; set; }

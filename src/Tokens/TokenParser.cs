@@ -8,10 +8,6 @@ using Shared.Vpn;
 
 namespace Shared.Client.Tokens
 {
-    /// <summary>
-    /// Reads the controller's JWTs (header.payload.signature, base64url). The signature is not
-    /// checked here: the gateways check it.
-    /// </summary>
     public static class TokenParser
     {
         public static ClaimsToken ParseClaimsToken(string raw)
@@ -57,10 +53,6 @@ namespace Shared.Client.Tokens
             };
         }
 
-        /// <summary>
-        /// The untrusted claims token in the form the gateway accepts: an unsigned JWT whose payload
-        /// is { "claims": { name: value } }.
-        /// </summary>
         public static string CreateUntrustedClaimsToken(UntrustedClaimsToken token)
         {
             var header = new JObject { ["alg"] = "none" };

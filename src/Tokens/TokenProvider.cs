@@ -4,10 +4,6 @@ using Shared.Client.Logic.Provider.Interfaces;
 
 namespace Shared.Client.Tokens
 {
-    /// <summary>
-    /// Holds the claims token and the authorization data. A validity set by a caller holds until
-    /// the next token is set, but a token whose time is up always reads as Expired.
-    /// </summary>
     public class TokenProvider : ITokenProvider
     {
         public event Action<ClaimsToken> OnClaimsTokenUpdated;
@@ -19,9 +15,6 @@ namespace Shared.Client.Tokens
         private TokenValidity _claimsTokenValidity = TokenValidity.Expired;
         private TokenValidity _entitlementTokensValidity = TokenValidity.Expired;
 
-        /// <summary>
-        /// Null while the claims token is expired.
-        /// </summary>
         public ClaimsToken ClaimsToken
         {
             get
@@ -82,9 +75,6 @@ namespace Shared.Client.Tokens
             }
         }
 
-        /// <summary>
-        /// Expired when there are no entitlement tokens or the time of any of them is up.
-        /// </summary>
         public TokenValidity EntitlementTokensValidity
         {
             get
@@ -106,9 +96,6 @@ namespace Shared.Client.Tokens
             }
         }
 
-        /// <summary>
-        /// Null when the site has no entitlement token or its time is up.
-        /// </summary>
         public EntitlementToken GetEntitlementToken(string siteName)
         {
             lock (_lock)
@@ -118,9 +105,6 @@ namespace Shared.Client.Tokens
             }
         }
 
-        /// <summary>
-        /// Gives the token with that id timeLeft seconds from now; 0 ends it now.
-        /// </summary>
         public void UpdateTokenId(string tokenId, int timeLeft)
         {
             var expires = DateTime.UtcNow.AddSeconds(Math.Max(0, timeLeft));

@@ -2,10 +2,6 @@ using System.Collections.Generic;
 
 namespace Shared.Client.Types
 {
-    /// <summary>
-    /// Thread-safe one-to-one map between string ids and objects, looked up from either side.
-    /// Objects are matched by their own equality.
-    /// </summary>
     public class BiDirectionalDictionary<T>
     {
         private readonly object _lock = new object();
@@ -40,10 +36,6 @@ namespace Shared.Client.Types
             }
         }
 
-        /// <summary>
-        /// Replaces any earlier pairing of either the id or the object, so the map stays
-        /// one-to-one.
-        /// </summary>
         public void AddObject(T obj, string id)
         {
             lock (_lock)

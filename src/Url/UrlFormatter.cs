@@ -2,18 +2,10 @@ using System;
 
 namespace Shared.Client.Url
 {
-    /// <summary>
-    /// Converts between the controller address a user types and the Uri the client uses.
-    /// </summary>
     public static class UrlFormatter
     {
         private const int HttpsPort = 443;
 
-        /// <summary>
-        /// Turns "vpn.example.com", "vpn.example.com:8443" or "https://vpn.example.com:8443/path"
-        /// into "https://host[:port]/". The scheme is always https and path, query and user info
-        /// are dropped. Returns null for empty or invalid input.
-        /// </summary>
         public static Uri NormalizedControllerUrl(string input)
         {
             if (string.IsNullOrWhiteSpace(input))
@@ -48,10 +40,6 @@ namespace Shared.Client.Url
                 : null;
         }
 
-        /// <summary>
-        /// Returns "host" or "host:port" (the port only when it is not 443); null for a null Uri.
-        /// A relative Uri is returned as written.
-        /// </summary>
         public static string UserifyControllerUrl(Uri url)
         {
             if (url == null)

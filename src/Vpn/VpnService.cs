@@ -2,10 +2,6 @@ using System.Collections.Generic;
 
 namespace Shared.Client.Vpn
 {
-    /// <summary>
-    /// A site as shown in the service list: its name, whether it is connected and through which
-    /// gateway.
-    /// </summary>
     public class VpnService
     {
         public string Name { get; set; }
@@ -25,10 +21,6 @@ namespace Shared.Client.Vpn
             ConnectedGateway = connectedGateway;
         }
 
-        /// <summary>
-        /// Same count and, in the same order, the same Name, Connected and ConnectedGateway. Two
-        /// null lists are equal; a null list never equals a non-null one.
-        /// </summary>
         public static bool AreServicesEqual(List<VpnService> a, List<VpnService> b)
         {
             if (ReferenceEquals(a, b))

@@ -23,9 +23,6 @@ namespace Stubs.Fido2
 
         public int Port { get; }
 
-        /// <summary>
-        /// While false the key is "unplugged" and refuses to sign.
-        /// </summary>
         public bool Present { get; set; } = true;
 
         public SecurityKeyStandIn(int port)
@@ -37,9 +34,6 @@ namespace Stubs.Fido2
             _thread.Start();
         }
 
-        /// <summary>
-        /// Enrolment: a new credential for the relying party; returns its id and public key PEM.
-        /// </summary>
         public (string CredentialId, string PublicKeyPem) Register(string relyingParty)
         {
             var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);

@@ -24,9 +24,6 @@ namespace Shared.Openssl
         private const byte ControlType = 250;
         private const int ZlibCompression = 2;
 
-        /// <summary>
-        /// The control protocol versions this library speaks, newest first.
-        /// </summary>
         private static readonly int[] ProtocolVersions = { 2, 1 };
 
         private static readonly ConcurrentDictionary<long, Tunnel> Tunnels = new ConcurrentDictionary<long, Tunnel>();
@@ -46,11 +43,6 @@ namespace Shared.Openssl
             Log.Debug(message);
         }
 
-        /// <summary>
-        /// Opens a tunnel; returns its context, or zero with error filled in. p12 is the client
-        /// certificate with its key as base64 PKCS#12 (or PEM), ca the PEM of the trusted CA(s).
-        /// The gateway's name is checked only when host is given.
-        /// </summary>
         public static nint shim_connect(string host, string ip, int port, int timeout, bool flag, bool dtls, string p12, string ca, string spaMode, string spaName, string spaKey, string clientVersion, out OpenSslError error)
         {
             error = new OpenSslError { error_code = SslErrorCode.NO_ERROR };
@@ -149,9 +141,6 @@ namespace Shared.Openssl
             }
         }
 
-        /// <summary>
-        /// Writes length bytes of buffer; returns the count written or a negative value.
-        /// </summary>
         public static int shim_write(nint ctx, byte[] buffer, int length, int flags)
         {
             if (!Tunnels.TryGetValue(ctx, out var tunnel))
@@ -176,11 +165,6 @@ namespace Shared.Openssl
             }
         }
 
-        /// <summary>
-        /// Blocks until one whole control packet (4-byte header and payload) is in buffer and
-        /// returns its length; packets of other types are skipped. Returns -1 once the tunnel is
-        /// closed or broken, or when the packet does not fit.
-        /// </summary>
         public static int shim_read(nint ctx, byte[] buffer, int length)
         {
             if (!Tunnels.TryGetValue(ctx, out var tunnel))
@@ -216,10 +200,6 @@ namespace Shared.Openssl
             }
         }
 
-        /// <summary>
-        /// Inflates srcLength bytes from src at srcOffset into dst; returns the length or a
-        /// negative value.
-        /// </summary>
         public static int shim_unpack(int compression, byte[] src, int srcOffset, int srcLength, byte[] dst, int dstLength)
         {
             if (compression != ZlibCompression)
@@ -248,10 +228,6 @@ namespace Shared.Openssl
             }
         }
 
-        /// <summary>
-        /// Deflates srcLength bytes of src into dst at dstOffset, at most dstLength bytes; returns
-        /// the length or a non-positive value.
-        /// </summary>
         public static int shim_pack(int compression, byte[] src, int srcLength, byte[] dst, int dstOffset, int dstLength)
         {
             if (compression != ZlibCompression)

@@ -6,9 +6,6 @@ namespace Stubs.Servers
 {
     public class DeviceClaimsConfig
     {
-        /// <summary>
-        /// Claims the client reports on demand.
-        /// </summary>
         public List<string> OnDemand { get; set; } = new List<string>();
 
         public List<DeviceScriptConfig> Scripts { get; set; } = new List<DeviceScriptConfig>();

@@ -4,9 +4,6 @@ namespace Stubs.Servers
 {
     public class DeviceScriptConfig
     {
-        /// <summary>
-        /// The claim the script's output fills.
-        /// </summary>
         public string Name { get; set; }
 
         public string Content { get; set; }

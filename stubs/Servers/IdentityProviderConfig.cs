@@ -9,9 +9,6 @@ namespace Stubs.Servers
         public Guid Id { get; set; }
         public string Name { get; set; }
 
-        /// <summary>
-        /// "credentials", "saml" or "certificate".
-        /// </summary>
         public string Type { get; set; }
 
         public bool Default { get; set; }

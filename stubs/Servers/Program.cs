@@ -60,10 +60,6 @@ namespace Stubs.Servers
             return 0;
         }
 
-        /// <summary>
-        /// `<site> drop` closes the site's tunnels; `<site> <method> <json params>` sends that
-        /// notification to the site's logged-in clients.
-        /// </summary>
         private static void GatewayCommand(List<GatewayStandIn> gateways, string line)
         {
             var parts = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);

@@ -12,14 +12,8 @@ namespace Stubs.Servers
         public string LastName { get; set; }
         public List<string> Sites { get; set; } = new List<string>();
 
-        /// <summary>
-        /// Base32 TOTP secret; when set, claims tokens carry "otp": false until a code is given.
-        /// </summary>
         public string OtpSecret { get; set; }
 
-        /// <summary>
-        /// The user must enrol an OTP secret on each new device before signing in.
-        /// </summary>
         public bool OnboardOtp { get; set; }
     }
 }

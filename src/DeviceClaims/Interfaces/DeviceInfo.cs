@@ -1,8 +1,5 @@
 namespace Shared.Client.DeviceClaims.Interfaces
 {
-    /// <summary>
-    /// Identity of this device as reported to the controller.
-    /// </summary>
     public class DeviceInfo
     {
         public string DeviceId { get; set; }

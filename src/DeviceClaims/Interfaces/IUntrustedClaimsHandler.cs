@@ -11,9 +11,6 @@ namespace Shared.Client.DeviceClaims.Interfaces
 
         void CleanUp();
 
-        /// <summary>
-        /// downloadScripts fetches the scripts whose checksums are not available locally.
-        /// </summary>
         void RunDeviceClaimsUpdate(List<string> onDemandClaims, List<string> deviceScriptChecksums,
             Func<IEnumerable<string>, List<DeviceScriptFileContract>> downloadScripts);
     }

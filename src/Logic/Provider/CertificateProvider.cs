@@ -12,10 +12,6 @@ using Shared.Http.Exceptions;
 
 namespace Shared.Client.Logic.Provider
 {
-    /// <summary>
-    /// The controller CA certificate, kept per controller host in secure storage, and the VPN
-    /// certificate the controller signs for this client.
-    /// </summary>
     public class CertificateProvider : ICertificateProvider
     {
         private const int RsaKeySize = 2048;
@@ -32,15 +28,9 @@ namespace Shared.Client.Logic.Provider
 
         public CertificationForceUpdate CertificationForceUpdate { get; set; }
 
-        /// <summary>
-        /// Read from secure storage under the name of the last successful retrieval.
-        /// </summary>
         public string VpnCertificatePkcs12 =>
             _vpnCertificateName == null ? null : _secureStorage.FetchClientCertificate(_vpnCertificateName)?.Pkcs12;
 
-        /// <summary>
-        /// PEM; null until known. Set while a controller is in use, it is stored for that host.
-        /// </summary>
         public string CaCertificate
         {
             get => _caCertificate;
@@ -54,20 +44,12 @@ namespace Shared.Client.Logic.Provider
             }
         }
 
-        /// <summary>
-        /// Makes the controller the one in use; its stored CA certificate, or null, becomes
-        /// CaCertificate.
-        /// </summary>
         public void UseController(ControllerUrl controllerUrl)
         {
             _controllerHost = controllerUrl.Url.Host;
             _caCertificate = _secureStorage.FetchCaCertificate(_controllerHost);
         }
 
-        /// <summary>
-        /// Reuses the stored certificate unless it expired or an update is forced; otherwise has a
-        /// new key signed and stores it with the key. False when that fails.
-        /// </summary>
         public bool RetrieveVpnCertificate(IVpnCertificateFetcher fetcher, ClaimsToken claimsToken,
             ISecureStorage secureStorage, string certificateName)
         {
@@ -107,9 +89,6 @@ namespace Shared.Client.Logic.Provider
             }
         }
 
-        /// <summary>
-        /// Removes every client certificate stored for the controller's host.
-        /// </summary>
         public void RemoveClientCertificate(ControllerUrl controllerUrl)
         {
             if (controllerUrl?.Url == null)

@@ -9,10 +9,6 @@ using Shared.Vpn;
 
 namespace Shared.Client.Logic.Provider
 {
-    /// <summary>
-    /// Holds the sites the user is entitled to, taken from the entitlement tokens, and each
-    /// site's tunnel status as the device reports it.
-    /// </summary>
     public class SiteStatusProvider : ISiteStatusProvider, IDisposable
     {
         private readonly object _lock = new object();
@@ -30,14 +26,8 @@ namespace Shared.Client.Logic.Provider
             _device.OnSiteStatusChanged += HandleSiteStatusChanged;
         }
 
-        /// <summary>
-        /// Raised after the site config changed.
-        /// </summary>
         public event Action OnSiteConfigChanged;
 
-        /// <summary>
-        /// A snapshot; it is replaced, never changed, when the config changes.
-        /// </summary>
         public List<VpnSite> Sites
         {
             get
@@ -49,10 +39,6 @@ namespace Shared.Client.Logic.Provider
             }
         }
 
-        /// <summary>
-        /// Takes the sites from the current entitlement tokens: one per site, the tunnel config
-        /// named after the token's site. Statuses of sites that left are dropped.
-        /// </summary>
         public void UpdateSiteConfig()
         {
             var sites = new List<VpnSite>();
@@ -84,9 +70,6 @@ namespace Shared.Client.Logic.Provider
             OnSiteConfigChanged?.Invoke();
         }
 
-        /// <summary>
-        /// The last status reported for the site; null when none was.
-        /// </summary>
         public SiteStatus GetSiteStatus(string siteName)
         {
             lock (_lock)
@@ -100,9 +83,6 @@ namespace Shared.Client.Logic.Provider
             return GetSiteStatus(siteName)?.Status == TunSiteStatus.Up;
         }
 
-        /// <summary>
-        /// Whether the site's gateway session is logged in, as its control channel reports.
-        /// </summary>
         public void ReportGatewayLogin(string siteName, string gatewayName, bool loggedIn)
         {
             lock (_lock)

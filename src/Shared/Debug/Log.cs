@@ -3,10 +3,6 @@ using System.Globalization;
 
 namespace Shared.Debug
 {
-    /// <summary>
-    /// Writes "yyyy-MM-dd HH:mm:ss.fff LEVEL message" lines to standard error, dropping messages
-    /// below Level.
-    /// </summary>
     public static class Log
     {
         private static readonly object WriteLock = new object();

@@ -9,11 +9,6 @@ using Shared.Vpn;
 
 namespace Shared.Proxy
 {
-    /// <summary>
-    /// The local side of the tunnels: receives site status, control-channel text and dynamic
-    /// routes from each VpnProxySite, and makes the per-site control channels. Changing the OS
-    /// routes belongs to the platform's device; this one keeps the table and logs it.
-    /// </summary>
     public class ProxyTunDevice : ITextMessageCommunicationFactory
     {
         private readonly object _lock = new object();
@@ -27,9 +22,6 @@ namespace Shared.Proxy
 
         public bool IsUp { get; private set; }
 
-        /// <summary>
-        /// Why the device failed; null while it works.
-        /// </summary>
         public string Failure { get; private set; }
 
         public void Open()
@@ -45,18 +37,12 @@ namespace Shared.Proxy
             Log.Info("Tunnel device is down.");
         }
 
-        /// <summary>
-        /// Marks the device failed; its user closes it and reports the reason.
-        /// </summary>
         public void ReportFailure(string reason)
         {
             Log.Error("Tunnel device failed: " + reason);
             Failure = reason;
         }
 
-        /// <summary>
-        /// Gives the site its device id and makes it the one its name refers to.
-        /// </summary>
         public void AttachSite(VpnProxySite site)
         {
             lock (_lock)
@@ -66,9 +52,6 @@ namespace Shared.Proxy
             }
         }
 
-        /// <summary>
-        /// Forgets the site with its routes, status and channels.
-        /// </summary>
         public void DetachSite(VpnProxySite site)
         {
             lock (_lock)
@@ -124,9 +107,6 @@ namespace Shared.Proxy
             OnSiteStatusChanged?.Invoke(siteStatus);
         }
 
-        /// <summary>
-        /// Hands the gateway's JSON-RPC text to the site's open control channels.
-        /// </summary>
         public void SendTo(string siteName, string message)
         {
             List<TunnelTextChannel> channels;
@@ -177,9 +157,6 @@ namespace Shared.Proxy
             Log.Info($"Route {route} removed for site {proxySiteId}.");
         }
 
-        /// <summary>
-        /// A control channel to the site's gateway; throws IOException while the site is not up.
-        /// </summary>
         public ITextMessageCommunication Create(string siteName)
         {
             lock (_lock)

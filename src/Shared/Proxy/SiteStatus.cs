@@ -3,9 +3,6 @@ using Shared.Vpn;
 
 namespace Shared.Proxy
 {
-    /// <summary>
-    /// A site's tunnel state as its VpnProxySite last reported it to the device.
-    /// </summary>
     public class SiteStatus
     {
         public SiteStatus(string siteName, string gatewayId, string host, string ip, TunSiteStatus status,
@@ -22,9 +19,6 @@ namespace Shared.Proxy
 
         public string SiteName { get; }
 
-        /// <summary>
-        /// The gateway the tunnel runs to; null while down.
-        /// </summary>
         public string GatewayId { get; }
 
         public string Host { get; }

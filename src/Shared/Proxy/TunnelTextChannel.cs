@@ -6,10 +6,6 @@ using Shared.Base.Stream.Interfaces;
 
 namespace Shared.Proxy
 {
-    /// <summary>
-    /// One site's control channel text: sending goes out through the site's tunnel, receiving
-    /// takes the JSON-RPC text the device got from that site's gateway.
-    /// </summary>
     public class TunnelTextChannel : ITextMessageCommunication
     {
         private readonly VpnProxySite _site;
@@ -52,9 +48,6 @@ namespace Shared.Proxy
             }
         }
 
-        /// <summary>
-        /// Queues a message from the gateway; dropped once the channel is closed.
-        /// </summary>
         public void Deliver(string message)
         {
             _incoming.Writer.TryWrite(message);

@@ -1,8 +1,5 @@
 namespace Shared.Vpn
 {
-    /// <summary>
-    /// Down: no tunnel; Connected: tunnel open; Up: gateway reported ready.
-    /// </summary>
     public enum TunSiteStatus
     {
         Down,

@@ -16,15 +16,9 @@ namespace Shared.Vpn
         [JsonProperty("port")]
         public int Port { get; set; }
 
-        /// <summary>
-        /// "tls" or "dtls".
-        /// </summary>
         [JsonProperty("protocol")]
         public string Protocol { get; set; }
 
-        /// <summary>
-        /// Gateways with a higher weight are tried first.
-        /// </summary>
         [JsonProperty("weight")]
         public int Weight { get; set; }
     }

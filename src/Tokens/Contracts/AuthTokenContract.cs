@@ -2,10 +2,6 @@ using System.Runtime.Serialization;
 
 namespace Shared.Client.Tokens.Contracts
 {
-    /// <summary>
-    /// Params of the gateway's login and update-tokens calls. A null token is left unchanged by
-    /// update-tokens.
-    /// </summary>
     [DataContract]
     public class AuthTokenContract
     {

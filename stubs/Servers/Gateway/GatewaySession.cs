@@ -175,10 +175,6 @@ namespace Stubs.Servers.Gateway
             }
         }
 
-        /// <summary>
-        /// Checks the tokens given (all three on login, any on update) and keeps the session's
-        /// user; returns the refusal, or a null code when accepted.
-        /// </summary>
         private (int?, string) Login(JsonObject parameters, string user = null)
         {
             var claimsToken = parameters["claimsToken"]?.GetValue<string>();
@@ -224,10 +220,6 @@ namespace Stubs.Servers.Gateway
             return (null, null);
         }
 
-        /// <summary>
-        /// The payload when signed by a controller CA and not expired; otherwise null, and whether
-        /// only the expiry failed.
-        /// </summary>
         private (JsonObject, bool) Verify(string token)
         {
             var parts = token.Split('.');
@@ -269,10 +261,6 @@ namespace Stubs.Servers.Gateway
             }
         }
 
-        /// <summary>
-        /// The site's dynamic routes: per route a family byte (4 or 6), the prefix length and
-        /// the address.
-        /// </summary>
         private void SendRoutes()
         {
             var routes = new MemoryStream();

@@ -38,10 +38,6 @@ namespace Stubs.Servers.Gateway
             Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
         }
 
-        /// <summary>
-        /// Starts listening on 127.0.0.1:port (0: any free port, which is then written into the
-        /// gateway's config so the controller's entitlement tokens point at it).
-        /// </summary>
         public static GatewayStandIn Start(ControllerStandIn controller, SiteConfig site, GatewayConfig gateway, int port)
         {
             var standIn = new GatewayStandIn(controller, site, gateway, port);
@@ -50,17 +46,11 @@ namespace Stubs.Servers.Gateway
             return standIn;
         }
 
-        /// <summary>
-        /// Sessions whose login was accepted.
-        /// </summary>
         public int LoggedInSessions
         {
             get { lock (_lock) return _sessions.Count(session => session.LoggedIn); }
         }
 
-        /// <summary>
-        /// Sends a JSON-RPC notification to every logged-in session; returns how many got it.
-        /// </summary>
         public int Notify(string method, JsonNode parameters)
         {
             var message = new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method, ["params"] = parameters?.DeepClone() };
@@ -73,9 +63,6 @@ namespace Stubs.Servers.Gateway
             return sessions.Count;
         }
 
-        /// <summary>
-        /// Closes every tunnel, as a gateway restart would.
-        /// </summary>
         public void DropConnections()
         {
             foreach (var session in Sessions())

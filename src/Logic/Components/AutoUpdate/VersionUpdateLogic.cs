@@ -11,11 +11,6 @@ using Shared.Utility.Version;
 
 namespace Shared.Client.Logic.Components.AutoUpdate
 {
-    /// <summary>
-    /// Offers the client update the controller names, downloads it into the data folder when the
-    /// user confirms and hands it to the platform's installer. The running version is kept in the
-    /// settings meanwhile, so the next start can tell whether the update took place.
-    /// </summary>
     public class VersionUpdateLogic : IVersionUpdateLogic
     {
         private readonly object _lock = new object();
@@ -38,9 +33,6 @@ namespace Shared.Client.Logic.Components.AutoUpdate
             _timeoutSeconds = Math.Max(60, settingsManager.TimeoutSettings.ConnectionTimeout);
         }
 
-        /// <summary>
-        /// The task of the running or last update step; null before any confirm.
-        /// </summary>
         public Task Download { get; private set; }
 
         public void TriggerVersionUpdate(string clientUpdateUrl)
@@ -129,10 +121,6 @@ namespace Shared.Client.Logic.Components.AutoUpdate
             }
         }
 
-        /// <summary>
-        /// Called when a UI connects: a pending update whose version is no longer the running one
-        /// has finished; it is reported once and cleared.
-        /// </summary>
         public void CheckPostUpgrade()
         {
             var pending = _settingsManager.PendingVersionUpdate;
@@ -158,9 +146,6 @@ namespace Shared.Client.Logic.Components.AutoUpdate
             }
         }
 
-        /// <summary>
-        /// One update task at a time; the user's answer only closes it.
-        /// </summary>
         private void Show(NewClientUpdateState state)
         {
             if (_action == null)

@@ -22,19 +22,8 @@ using Shared.Http.Exceptions;
 
 namespace Shared.Client.Logic.Components.Controller
 {
-    /// <summary>
-    /// Keeps the controller session of a logged-in client alive: the claims token is refreshed
-    /// before its time is up and renewed through the identity provider once it has expired, the
-    /// entitlement tokens follow every new claims token, the VPN certificate is renewed when forced
-    /// or about to expire, and the controller's next CA is kept for a later migration. One
-    /// controller request runs at a time, off the logic thread; Status is Busy meanwhile.
-    /// </summary>
     public class ControllerLogic : IDisposable
     {
-        /// <summary>
-        /// A token is renewed once less than this share of its lifetime is left, at most
-        /// MaxMarginSeconds before its end.
-        /// </summary>
         private const double MarginShare = 0.25;
         private const double MaxMarginSeconds = 60;
         private const double CertificateMarginShare = 0.2;
@@ -72,9 +61,6 @@ namespace Shared.Client.Logic.Components.Controller
 
         public LogicStatus Status { get; private set; } = LogicStatus.Idle;
 
-        /// <summary>
-        /// The warning of the latest renewal by the identity provider, until cleared.
-        /// </summary>
         public PasswordWarning PasswordWarning { get; private set; }
 
         public void ClearPasswordWarning()
@@ -131,9 +117,6 @@ namespace Shared.Client.Logic.Components.Controller
             _job = Task.Run(() => Run(job, currentTime));
         }
 
-        /// <summary>
-        /// The most urgent piece of work, or null when the session needs nothing now.
-        /// </summary>
         private Action NextJob(Time currentTime)
         {
             if (_providerDone)
@@ -184,10 +167,6 @@ namespace Shared.Client.Logic.Components.Controller
             return null;
         }
 
-        /// <summary>
-        /// The provider's handler gets a new provider token first (asking the user only when the
-        /// provider cannot sign in on its own); its done callback lets the next tick sign in again.
-        /// </summary>
         private Action StartRenewal()
         {
             var handler = _loginData?.Handler;
@@ -282,9 +261,6 @@ namespace Shared.Client.Logic.Components.Controller
             }
         }
 
-        /// <summary>
-        /// A stored certificate that is past most of its lifetime is replaced before it runs out.
-        /// </summary>
         private void UpdateVpnCertificate()
         {
             var url = _loginData?.ControllerUrl;

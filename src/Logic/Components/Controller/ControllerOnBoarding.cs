@@ -6,18 +6,10 @@ using Shared.Client.Logic.IdentityProviders;
 
 namespace Shared.Client.Logic.Components.Controller
 {
-    /// <summary>
-    /// Keys of the on-boarding cookies in secure storage. Every key starts with the prefix of the
-    /// controller CA, so a CA migration can move the entries by prefix.
-    /// </summary>
     public static class ControllerOnBoarding
     {
         private const int PrefixLength = 16;
 
-        /// <summary>
-        /// The first 16 hex characters of the SHA-256 of the PEM text (line endings normalised,
-        /// surrounding whitespace trimmed). Null when there is no CA certificate.
-        /// </summary>
         public static string GetOnBoardingPrefix(string caCertificate)
         {
             if (string.IsNullOrWhiteSpace(caCertificate))
@@ -38,10 +30,6 @@ namespace Shared.Client.Logic.Components.Controller
             }
         }
 
-        /// <summary>
-        /// Prefix and provider id; the new format appends the device id when there is one. Null
-        /// when no CA certificate or no provider is given.
-        /// </summary>
         public static string DistinguishedOnBoardingCookieKey(string caCertificate, IdentityProvider provider,
             DeviceInfo deviceInfo, bool newFormat)
         {

@@ -4,9 +4,6 @@ namespace Shared.Client.Logic.Components.Controller
 {
     public static class ControllerOtp
     {
-        /// <summary>
-        /// Invalid input wins over the push and FIDO2 messages.
-        /// </summary>
         public static string GetOtpErrorMessage(bool push, bool fido2, bool invalidInput)
         {
             if (invalidInput)

@@ -10,9 +10,6 @@ using Shared.Client.Tokens;
 
 namespace Shared.Client.Logic.Components.Controller
 {
-    /// <summary>
-    /// The controller REST API of one API version.
-    /// </summary>
     public interface IControllerFetcher : IDisposable
     {
         string GetNextCaCertificate(ClaimsToken claimsToken);

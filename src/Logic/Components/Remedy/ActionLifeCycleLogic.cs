@@ -26,13 +26,6 @@ using Shared.Http.Exceptions;
 
 namespace Shared.Client.Logic.Components.Remedy
 {
-    /// <summary>
-    /// Turns consumables and gateway remedy requests into user actions and follows them until
-    /// they are answered. Requests may arrive on any thread; every change of the action center
-    /// happens in Process on the logic thread. One action per action identifier; controller
-    /// requests run off the logic thread. An error stays on its action, success or Cancel removes
-    /// it.
-    /// </summary>
     public class ActionLifeCycleLogic : IRemedyConsumer
     {
         private readonly IActionCenterProvider _actionCenter;
@@ -103,9 +96,6 @@ namespace Shared.Client.Logic.Components.Remedy
             }
         }
 
-        /// <summary>
-        /// False when an action with that identifier is still pending.
-        /// </summary>
         private bool Track<T>(string id, Ui.Action<T> action) where T : LiveActionContract
         {
             if (_actions.ContainsKey(id))
@@ -134,19 +124,12 @@ namespace Shared.Client.Logic.Components.Remedy
             _actionCenter.RemoveRequest(action);
         }
 
-        /// <summary>
-        /// Shown until the user acknowledges it.
-        /// </summary>
         private void Acknowledged<T>(string id, Ui.Action<T> action) where T : LiveActionContract
         {
             action.OnUserInput += () => _work.Enqueue(() => Remove(id, action));
             Track(id, action);
         }
 
-        /// <summary>
-        /// Runs the controller request off the logic thread; its outcome comes back to Process.
-        /// An error stays on the action and it waits for the next answer; success removes it.
-        /// </summary>
         private void Validate<T>(string id, RemedyAction<T> action, Func<ErrorMessage> request,
             System.Action<RadiusReinitializeException> restart = null) where T : LiveRemedyActionContract
         {
@@ -223,10 +206,6 @@ namespace Shared.Client.Logic.Components.Remedy
             }
         }
 
-        /// <summary>
-        /// Asks the controller how the user answers: a new seed is shown first so the user can
-        /// enrol, push and FIDO2 start their task at once, RADIUS keeps its state for the pin.
-        /// </summary>
         private void PrepareOtp(string id, OtpAction action, ErrorMessage error)
         {
             action.Processing = true;
@@ -295,10 +274,6 @@ namespace Shared.Client.Logic.Components.Remedy
             }
         }
 
-        /// <summary>
-        /// The reason becomes a device claim named by the claim suffix; the claims token is
-        /// announced again so the gateways send the changed untrusted claims token.
-        /// </summary>
         private void ShowReason(RemedyReason reason)
         {
             var id = reason.ActionIdentifier;
@@ -362,9 +337,6 @@ namespace Shared.Client.Logic.Components.Remedy
             return error;
         }
 
-        /// <summary>
-        /// The browser sign-in gives a new SAML response, which signs in again at the controller.
-        /// </summary>
         private void RenewSamlToken(string id, EnterPasswordSamlAction action)
         {
             action.Processing = true;

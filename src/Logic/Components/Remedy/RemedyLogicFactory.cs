@@ -15,9 +15,6 @@ namespace Shared.Client.Logic.Components.Remedy
         private readonly IUntrustedClaimsHandler _untrustedClaimsHandler;
         private readonly ISecurityKey _securityKey;
 
-        /// <summary>
-        /// securityKey may be null on a device without one; FIDO2 prompts then fail with an error.
-        /// </summary>
         public RemedyLogicFactory(IActionCenterProvider actionCenterProvider, ControllerApi controllerApi,
             ITokenProvider tokenProvider, IUntrustedClaimsHandler untrustedClaimsHandler, ISecurityKey securityKey)
         {

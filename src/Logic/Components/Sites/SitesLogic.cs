@@ -11,10 +11,6 @@ using Shared.Vpn;
 
 namespace Shared.Client.Logic.Components.Sites
 {
-    /// <summary>
-    /// Keeps one gateway logic per entitled site that is up, for the gateway its tunnel runs to,
-    /// processes them every tick and reports the resulting services.
-    /// </summary>
     public class SitesLogic : IDisposable
     {
         private readonly SiteStatusProvider _siteStatusProvider;
@@ -28,9 +24,6 @@ namespace Shared.Client.Logic.Components.Sites
             _gatewayLogicFactory = gatewayLogicFactory;
         }
 
-        /// <summary>
-        /// Busy while a gateway logic is still trying to log in or update its tokens.
-        /// </summary>
         public LogicStatus Status { get; private set; }
 
         public void SynchronizeSites(List<VpnSite> sites, Time currentTime)
@@ -72,10 +65,6 @@ namespace Shared.Client.Logic.Components.Sites
             Status = _gatewayLogics.Values.Any(logic => logic.Status == LogicStatus.Working) ? LogicStatus.Busy : LogicStatus.Idle;
         }
 
-        /// <summary>
-        /// One service per site, connected when the tunnel device is connected, the site is up and
-        /// its gateway logic has logged in.
-        /// </summary>
         public List<VpnService> GetServices(bool tunnelConnected)
         {
             var services = new List<VpnService>();

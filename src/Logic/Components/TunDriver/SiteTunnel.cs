@@ -3,10 +3,6 @@ using Shared.Proxy;
 
 namespace Shared.Client.Logic.Components.TunDriver
 {
-    /// <summary>
-    /// One site's tunnel as TunDriverLogic drives it. The flags are written by the connect and
-    /// reader threads and read on the logic thread.
-    /// </summary>
     internal class SiteTunnel
     {
         public SiteTunnel(VpnProxySite site, string config)
@@ -17,9 +13,6 @@ namespace Shared.Client.Logic.Components.TunDriver
 
         public VpnProxySite Site { get; }
 
-        /// <summary>
-        /// The site config the tunnel was made for, as JSON.
-        /// </summary>
         public string Config { get; }
 
         public Timeout Backoff { get; } = TimeoutSettings.CreateBackoffTimeout();
@@ -28,14 +21,8 @@ namespace Shared.Client.Logic.Components.TunDriver
 
         public volatile bool Open;
 
-        /// <summary>
-        /// Set once a connect was tried; before that the site has no device to report to.
-        /// </summary>
         public volatile bool Attempted;
 
-        /// <summary>
-        /// Set once the tunnel was taken out of use; a connect finishing later closes itself.
-        /// </summary>
         public volatile bool Closed;
     }
 }

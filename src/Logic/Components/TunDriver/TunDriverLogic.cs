@@ -16,11 +16,6 @@ using Shared.Vpn;
 
 namespace Shared.Client.Logic.Components.TunDriver
 {
-    /// <summary>
-    /// Drives the TUN device and the tunnels to the entitled sites: one VpnProxySite per site of
-    /// the site config, connected off the logic thread with backoff, and a reader thread per open
-    /// tunnel that hands each control packet to the site.
-    /// </summary>
     public class TunDriverLogic : IDisposable
     {
         private const int MaxPacketSize = 65539;
@@ -43,9 +38,6 @@ namespace Shared.Client.Logic.Components.TunDriver
 
         public event Action<LiveTunServiceContract> OnTunDriverSettingsChanged;
 
-        /// <summary>
-        /// Idle when every site's tunnel is open, Working while one is connecting or waiting to.
-        /// </summary>
         public LogicStatus Status { get; private set; }
 
         public TunSettings TunSettings { get; private set; }
@@ -99,9 +91,6 @@ namespace Shared.Client.Logic.Components.TunDriver
             UpdateSettings();
         }
 
-        /// <summary>
-        /// Closes every tunnel; the next Process connects them again.
-        /// </summary>
         public void ReinitializeConnections()
         {
             _reinitialize = true;
@@ -125,9 +114,6 @@ namespace Shared.Client.Logic.Components.TunDriver
             TunSettings = new TunSettings(false);
         }
 
-        /// <summary>
-        /// Makes a tunnel for each site of the config and closes those whose site left or changed.
-        /// </summary>
         private void SynchronizeTunnels()
         {
             var sites = _siteStatusProvider.Sites;
@@ -245,9 +231,6 @@ namespace Shared.Client.Logic.Components.TunDriver
             _tunnels.Remove(tunnel.Site.Name);
         }
 
-        /// <summary>
-        /// Tells the device's state (up, and the sites that are up) when it changed.
-        /// </summary>
         private void UpdateSettings()
         {
             TunSettings = new TunSettings(_device.IsUp);

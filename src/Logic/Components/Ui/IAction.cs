@@ -4,9 +4,6 @@ using Shared.Client.Service.AppConnection.Contracts;
 
 namespace Shared.Client.Logic.Components.Ui
 {
-    /// <summary>
-    /// A queued UI task, seen without its contract type.
-    /// </summary>
     public interface IAction
     {
         Type ContractType { get; }

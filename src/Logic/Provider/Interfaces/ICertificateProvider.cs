@@ -5,18 +5,12 @@ using Shared.Client.Tokens;
 
 namespace Shared.Client.Logic.Provider.Interfaces
 {
-    /// <summary>
-    /// Holds the controller CA certificate and the client's VPN certificate.
-    /// </summary>
     public interface ICertificateProvider
     {
         string CaCertificate { get; set; }
 
         CertificationForceUpdate CertificationForceUpdate { get; set; }
 
-        /// <summary>
-        /// The VPN certificate last retrieved, with its key, as base64 PKCS#12; null when none.
-        /// </summary>
         string VpnCertificatePkcs12 { get; }
 
         bool RetrieveVpnCertificate(IVpnCertificateFetcher fetcher, ClaimsToken claimsToken,
@@ -24,9 +18,6 @@ namespace Shared.Client.Logic.Provider.Interfaces
 
         void RemoveClientCertificate(ControllerUrl controllerUrl);
 
-        /// <summary>
-        /// Makes that controller the one whose CA certificate is loaded and stored.
-        /// </summary>
         void UseController(ControllerUrl controllerUrl);
     }
 }

@@ -3,9 +3,6 @@ using Shared.Client.Tokens;
 
 namespace Shared.Client.Logic.Provider.Interfaces
 {
-    /// <summary>
-    /// Holds the current claims and entitlement tokens and tells when they change.
-    /// </summary>
     public interface ITokenProvider
     {
         event Action<ClaimsToken> OnClaimsTokenUpdated;

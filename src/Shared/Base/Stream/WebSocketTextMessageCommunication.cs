@@ -8,10 +8,6 @@ using Shared.Base.Stream.Interfaces;
 
 namespace Shared.Base.Stream
 {
-    /// <summary>
-    /// A text channel over a WebSocket: one text frame carries one message. Used by the service for
-    /// accepted connections and by clients for the connections they open.
-    /// </summary>
     public class WebSocketTextMessageCommunication : ITextMessageCommunication
     {
         private readonly WebSocket _socket;
@@ -52,9 +48,6 @@ namespace Shared.Base.Stream
             }
         }
 
-        /// <summary>
-        /// Returns the next whole message, or null once either end has closed the connection.
-        /// </summary>
         public async Task<string> ReceiveAsync()
         {
             var buffer = new byte[8192];

@@ -6,10 +6,6 @@ using Shared.Debug;
 
 namespace Shared.Base.Stream
 {
-    /// <summary>
-    /// Accepts WebSocket connections on http://127.0.0.1:port/ and hands each one on as a text
-    /// channel.
-    /// </summary>
     public class WebSocketTextMessageServer : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();

@@ -3,9 +3,6 @@ using System.Diagnostics;
 
 namespace Shared.Base.Types
 {
-    /// <summary>
-    /// A point in time, counted in seconds since the process started.
-    /// </summary>
     public class Time : IComparable<Time>
     {
         private static readonly Stopwatch SinceStart = Stopwatch.StartNew();

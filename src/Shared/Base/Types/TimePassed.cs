@@ -1,8 +1,5 @@
 namespace Shared.Base.Types
 {
-    /// <summary>
-    /// A span of time in seconds.
-    /// </summary>
     public struct TimePassed
     {
         public double Seconds { get; }

@@ -2,12 +2,6 @@ using System;
 
 namespace Shared.Base.Types
 {
-    /// <summary>
-    /// A deadline that is armed with ActivateTimeout. With a maximum wait above the initial one,
-    /// every activation doubles the next wait up to that maximum (backoff); setting the behavior
-    /// to Inactive resets the wait to the initial value. An inactive timeout has nothing to wait
-    /// for, so it always reports timed out.
-    /// </summary>
     public class Timeout
     {
         public enum Behavior
@@ -72,9 +66,6 @@ namespace Shared.Base.Types
             return currentTime >= _deadline;
         }
 
-        /// <summary>
-        /// Moves the current deadline later by buffer. Does nothing before the first activation.
-        /// </summary>
         public void AddTimeoutBuffer(TimePassed buffer)
         {
             if (_deadline != null)

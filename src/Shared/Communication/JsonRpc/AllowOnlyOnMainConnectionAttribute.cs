@@ -2,9 +2,6 @@ using System;
 
 namespace Shared.Communication.JsonRpc
 {
-    /// <summary>
-    /// Marks an RPC method that only the main connection may call.
-    /// </summary>
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = false)]
     public class AllowOnlyOnMainConnectionAttribute : Attribute
     {

@@ -17,11 +17,6 @@ using Shared.Debug;
 
 namespace Shared.Communication.JsonRpc
 {
-    /// <summary>
-    /// JSON-RPC 2.0 over a text channel. Incoming requests and notifications call the service
-    /// object's public method of that name (or the one marked with JsonRpcNotification); outgoing
-    /// requests complete when the peer answers.
-    /// </summary>
     public class JsonRpcConnection : IRpcCommunication
     {
         private const long MethodNotFound = -32601;
@@ -44,10 +39,6 @@ namespace Shared.Communication.JsonRpc
 
         protected IJsonRpcService Service => _service;
 
-        /// <summary>
-        /// Runs the receive loop until the channel closes; incoming messages are handled in order
-        /// on the calling thread.
-        /// </summary>
         public void Start()
         {
             while (true)
@@ -126,17 +117,11 @@ namespace Shared.Communication.JsonRpc
             Send(message);
         }
 
-        /// <summary>
-        /// Lets a subclass take a method of its own protocol before the service is searched.
-        /// </summary>
         protected virtual bool TryHandleInternal(string method, JToken parameters)
         {
             return false;
         }
 
-        /// <summary>
-        /// Throws an RpcException when the method may not run on this connection.
-        /// </summary>
         protected virtual void CheckAllowed(MethodInfo method)
         {
         }

@@ -1,8 +1,5 @@
 namespace Shared.Communication.Rpc
 {
-    /// <summary>
-    /// The error object of a JSON-RPC response.
-    /// </summary>
     public class RpcError
     {
         public RpcError(long code, string message)

@@ -7,10 +7,6 @@ using Shared.Communication.Rpc;
 
 namespace Shared.Communication.SimpleSync
 {
-    /// <summary>
-    /// A JSON-RPC connection that also keeps the peer's copy of a state object: Save sends the
-    /// object as a 'save' message, and a 'save' received is raised on the SimpleSyncRpc service.
-    /// </summary>
     public class SimpleSyncConnection : JsonRpcConnection
     {
         private const long NotAllowed = -32001;

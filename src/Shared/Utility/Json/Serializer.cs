@@ -5,9 +5,6 @@ namespace Shared.Utility.Json
 {
     public static class Serializer
     {
-        /// <summary>
-        /// Converts parsed JSON to T; null gives default(T).
-        /// </summary>
         public static T ToTypeFromObject<T>(JContainer source)
         {
             if (source == null)

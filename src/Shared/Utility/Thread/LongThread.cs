@@ -5,9 +5,6 @@ namespace Shared.Utility.Thread
 {
     public static class LongThread
     {
-        /// <summary>
-        /// Runs action on a new named background thread; an exception it throws is logged.
-        /// </summary>
         public static void Run(Action action, string name)
         {
             var thread = new System.Threading.Thread(() =>

@@ -7,11 +7,6 @@ namespace Shared.Utility.Url
 {
     public static class DNSLookup
     {
-        /// <summary>
-        /// Resolves host, waiting at most timeoutSeconds. A failed lookup throws an
-        /// AggregateException around the SocketException; a timeout or an empty answer throws a
-        /// SocketException.
-        /// </summary>
         public static void Resolve(string host, int timeoutSeconds, out IPHostEntry entry)
         {
             Task<IPHostEntry> lookup = Dns.GetHostEntryAsync(host);

@@ -13,9 +13,6 @@ namespace Shared.Utility.Version
 
         public string Version { get; }
 
-        /// <summary>
-        /// The version of the entry assembly, or of this assembly when there is none.
-        /// </summary>
         public static ApplicationVersion Current()
         {
             if (_current == null)

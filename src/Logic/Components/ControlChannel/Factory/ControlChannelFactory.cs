@@ -49,21 +49,12 @@ namespace Shared.Client.Logic.Components.ControlChannel.Factory
 
         public Uri ControlChannelUrl { get; }
 
-        /// <summary>
-        /// Detaches the receiver of the last client made; the client itself is disposed by its
-        /// owner.
-        /// </summary>
         public void CleanUp()
         {
             _receiver?.Dispose();
             _receiver = null;
         }
 
-        /// <summary>
-        /// Opens the site's control channel (IOException while its tunnel is not up) and runs the
-        /// JSON-RPC receive loop on its own thread; gateway notifications go to the remedy
-        /// consumer and the token provider.
-        /// </summary>
         public IControlChannelClient CreateControlChannelClient(IGatewayLogic gatewayLogic)
         {
             var channel = _tunCommunicationFactory.Create(_siteName);

@@ -5,10 +5,6 @@ using Shared.Client.Tokens;
 
 namespace Shared.Client.Logic.Components.ControlChannel.Factory
 {
-    /// <summary>
-    /// A control channel client that reports whether its gateway session is logged in: true once
-    /// a login answered true, false when a login starts or fails and when the client goes.
-    /// </summary>
     internal class LoginReportingClient : IControlChannelClient
     {
         private readonly IControlChannelClient _client;

@@ -2,9 +2,6 @@ using Shared.Client.Logic.Components.ControlChannel.Types;
 
 namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
 {
-    /// <summary>
-    /// Receives the queued control-channel notifications, one call per message.
-    /// </summary>
     public interface IControlChannelHandler
     {
         void DisplayMessage(RemedyDisplayMessage message);

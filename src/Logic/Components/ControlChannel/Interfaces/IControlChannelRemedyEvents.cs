@@ -1,8 +1,5 @@
 namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
 {
-    /// <summary>
-    /// Notifications that a gateway pushes over the control channel.
-    /// </summary>
     public interface IControlChannelRemedyEvents
     {
         event DisplayMessageDelegate OnDisplayMessage;

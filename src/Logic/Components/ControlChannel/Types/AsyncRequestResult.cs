@@ -2,9 +2,6 @@ using System;
 
 namespace Shared.Client.Logic.Components.ControlChannel.Types
 {
-    /// <summary>
-    /// Outcome of an asynchronous request: a result, or the exception that ended it.
-    /// </summary>
     public class AsyncRequestResult<T>
     {
         public AsyncRequestResult(T result, Exception exception)

@@ -1,8 +1,5 @@
 namespace Shared.Client.Logic.Components.ControlChannel.Types
 {
-    /// <summary>
-    /// Gateway request to show a message to the user.
-    /// </summary>
     public class RemedyDisplayMessage
     {
         public RemedyDisplayMessage(string message, string actionIdentifier)

@@ -2,9 +2,6 @@ using Shared.Client.Logic.Components.Remedy.Types;
 
 namespace Shared.Client.Logic.Components.ControlChannel.Types
 {
-    /// <summary>
-    /// Gateway request for a one-time password.
-    /// </summary>
     public class RemedyOtp
     {
         public RemedyOtp(string message, RemedyProperties remedyProperties, string actionIdentifier)

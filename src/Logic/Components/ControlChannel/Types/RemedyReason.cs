@@ -2,9 +2,6 @@ using Shared.Client.Logic.Components.Remedy.Types;
 
 namespace Shared.Client.Logic.Components.ControlChannel.Types
 {
-    /// <summary>
-    /// Gateway request for a reason text.
-    /// </summary>
     public class RemedyReason
     {
         public RemedyReason(string message, RemedyProperties remedyProperties, string actionIdentifier)

@@ -2,15 +2,9 @@ using System.Runtime.Serialization;
 
 namespace Shared.Client.Logic.Components.Controller.Contracts
 {
-    /// <summary>
-    /// A device script: its output is the value of the claim Name.
-    /// </summary>
     [DataContract]
     public class DeviceScriptFileContract
     {
-        /// <summary>
-        /// SHA-256 of Content, in hex.
-        /// </summary>
         [DataMember(Name = "checksum")]
         public string Checksum { get; set; }
 

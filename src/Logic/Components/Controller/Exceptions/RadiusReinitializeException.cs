@@ -3,9 +3,6 @@ using Shared.Http.Exceptions;
 
 namespace Shared.Client.Logic.Components.Controller.Exceptions
 {
-    /// <summary>
-    /// The RADIUS challenge must start over. RadiusError is the controller's message, or null.
-    /// </summary>
     public class RadiusReinitializeException : Exception
     {
         public string RadiusError { get; }

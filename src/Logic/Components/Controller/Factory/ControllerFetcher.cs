@@ -24,11 +24,6 @@ using Shared.Http.Exceptions;
 
 namespace Shared.Client.Logic.Components.Controller.Factory
 {
-    /// <summary>
-    /// The controller REST API at &lt;controller&gt;/api/v&lt;version&gt;/: JSON over HTTPS, one request per
-    /// call, each bounded by the connection timeout. With a CA certificate the server's chain must
-    /// end in that CA; without one any server certificate is taken.
-    /// </summary>
     public class ControllerFetcher : IControllerFetcher
     {
         private const int DefaultTimeoutSeconds = 10;
@@ -68,9 +63,6 @@ namespace Shared.Client.Logic.Components.Controller.Factory
             return (string) Send(HttpMethod.Get, "ca/next", claimsToken)["certificate"];
         }
 
-        /// <summary>
-        /// Providers of a type this client does not know are left out.
-        /// </summary>
         public List<IdentityProvider> GetProviderNames()
         {
             return Send(HttpMethod.Get, "identity-providers").OfType<JObject>()
@@ -128,9 +120,6 @@ namespace Shared.Client.Logic.Components.Controller.Factory
             return ReadClaimsToken(Send(HttpMethod.Post, "token/otp", claimsToken, body));
         }
 
-        /// <summary>
-        /// timeout (seconds) may extend the request beyond the connection timeout, e.g. for a push.
-        /// </summary>
         public AuthenticationResponse OnBoardWithOtp(IdentityProvider provider, DeviceInfo deviceInfo, string otp,
             string radiusState, int timeout)
         {
@@ -171,9 +160,6 @@ namespace Shared.Client.Logic.Components.Controller.Factory
             };
         }
 
-        /// <summary>
-        /// What the provider signs in with, and the device fields.
-        /// </summary>
         private static JObject SignInBody(IdentityProvider provider, DeviceInfo deviceInfo)
         {
             var credentials = (provider as CredentialProvider)?.Credentials;
@@ -266,9 +252,6 @@ namespace Shared.Client.Logic.Components.Controller.Factory
             return string.IsNullOrWhiteSpace(text) ? new JObject() : JToken.Parse(text);
         }
 
-        /// <summary>
-        /// The error codes of the API get their own exceptions; anything else is an HttpException.
-        /// </summary>
         private static Exception Rejection(int status, string body)
         {
             JObject error = null;
@@ -290,10 +273,6 @@ namespace Shared.Client.Logic.Components.Controller.Factory
             }
         }
 
-        /// <summary>
-        /// Pinning: the chain is built with only the CA certificate as trusted root and must end in
-        /// it; the server name must match as well.
-        /// </summary>
         private bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain,
             SslPolicyErrors errors)
         {

@@ -3,21 +3,12 @@ using Shared.Client.Tokens;
 
 namespace Shared.Client.Logic.Components.Controller.Types
 {
-    /// <summary>
-    /// The controller's answer to a successful authentication.
-    /// </summary>
     public class AuthenticationResponse
     {
         public ClaimsToken ClaimsToken { get; set; }
 
-        /// <summary>
-        /// Null when the controller sent no new on-boarding cookie.
-        /// </summary>
         public string OnBoardingCookie { get; set; }
 
-        /// <summary>
-        /// Null when the password is not about to expire.
-        /// </summary>
         public PasswordWarning PasswordWarning { get; set; }
 
         public List<string> OnDemandClaims { get; set; } = new List<string>();

@@ -4,11 +4,6 @@ using System.Linq;
 
 namespace Shared.Client.Logic.Components.Controller.Types
 {
-    /// <summary>
-    /// Value type: two settings are equal when both lists hold the same entries in the same order
-    /// and the flag matches. A null list equals only a null list, so default(DnsSettings) differs
-    /// from any settings a controller sent.
-    /// </summary>
     public struct DnsSettings : IEquatable<DnsSettings>
     {
         public List<string> DnsServers { get; }

@@ -2,9 +2,6 @@ using Shared.Client.Logic.Components.ControlChannel.Types;
 
 namespace Shared.Client.Logic.Components.Remedy.Interfaces
 {
-    /// <summary>
-    /// Takes the remedy requests that gateways send.
-    /// </summary>
     public interface IRemedyConsumer
     {
         void Consume(RemedyDisplayMessage message);

@@ -1,8 +1,5 @@
 namespace Shared.Client.Logic.Components.Remedy.Types
 {
-    /// <summary>
-    /// A password given to satisfy a remedy. ToString leaves the password out.
-    /// </summary>
     public class EnterPasswordInfo
     {
         public RemedyProperties RemedyProperties { get; }

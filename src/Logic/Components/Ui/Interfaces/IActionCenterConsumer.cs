@@ -9,9 +9,6 @@ using Shared.Client.Vpn;
 
 namespace Shared.Client.Logic.Components.Ui.Interfaces
 {
-    /// <summary>
-    /// The UI side of the action center: state to show, pending actions and the UI's requests.
-    /// </summary>
     public interface IActionCenterConsumer
     {
         event OnPendingConsumerActionsUpdatedDelegate OnPendingConsumerActionsUpdated;

@@ -7,10 +7,6 @@ using Shared.Client.Vpn;
 
 namespace Shared.Client.Logic.Components.Ui.Interfaces
 {
-    /// <summary>
-    /// The logic side of the action center: state to publish, actions to queue and the UI's
-    /// requests as events.
-    /// </summary>
     public interface IActionCenterProvider
     {
         event ShutdownDelegate OnShutdown;

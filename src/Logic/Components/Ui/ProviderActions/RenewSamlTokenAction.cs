@@ -3,10 +3,6 @@ using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.Ui.ProviderActions
 {
-    /// <summary>
-    /// Asks the user to sign in again at the SAML provider before the token runs out; any reply
-    /// starts the renewal.
-    /// </summary>
     public class RenewSamlTokenAction : Action<LiveRenewSamlTokenContract>
     {
         public string ProviderName { get; }

@@ -3,9 +3,6 @@ using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.Ui.ProviderActions
 {
-    /// <summary>
-    /// Base for informational screens; any reply only acknowledges the message.
-    /// </summary>
     public abstract class SystemInformationAction : Action<LiveSystemInformationContract>
     {
         public string Message { get; }

@@ -3,9 +3,6 @@ using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.Ui.ProviderActions
 {
-    /// <summary>
-    /// Asks the user once to approve the client; any reply counts as approval.
-    /// </summary>
     public class UserApprovalAction : Action<LiveUserApprovalContract>
     {
         internal override LiveUserApprovalContract CreateContract()

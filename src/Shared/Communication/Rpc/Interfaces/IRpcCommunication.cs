@@ -3,9 +3,6 @@ using System.Threading.Tasks;
 
 namespace Shared.Communication.Rpc.Interfaces
 {
-    /// <summary>
-    /// Request/response JSON-RPC over one connection.
-    /// </summary>
     public interface IRpcCommunication : IDisposable
     {
         event Action OnDisconnected;

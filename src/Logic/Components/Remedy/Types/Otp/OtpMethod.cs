@@ -3,12 +3,6 @@ using System.Linq;
 
 namespace Shared.Client.Logic.Components.Remedy.Types.Otp
 {
-    /// <summary>
-    /// How the user answers an OTP prompt, read from the controller's OTP seed answer. A new
-    /// secret means the user enrols now (TOTP). Otherwise the otpAuthUrl names the kind the user
-    /// has: otpauth://totp/…, otpauth://push/…, otpauth://radius/…?state=… or
-    /// otpauth://fido2/…?challenge=…&amp;credential=…&amp;rp=…; the state or challenge is used once.
-    /// </summary>
     public class OtpMethod
     {
         public enum OtpKind
@@ -21,9 +15,6 @@ namespace Shared.Client.Logic.Components.Remedy.Types.Otp
 
         public OtpKind Kind { get; private set; } = OtpKind.Totp;
 
-        /// <summary>
-        /// The RADIUS state or the FIDO2 challenge; null for the other kinds.
-        /// </summary>
         public string State { get; private set; }
 
         public string CredentialId { get; private set; }

@@ -1,17 +1,10 @@
 namespace Shared.Client.Logic.Components.Remedy.Types.Otp
 {
-    /// <summary>
-    /// One OTP answer to the controller. With SendPassword the password travels in Otp. ToString
-    /// leaves Otp out.
-    /// </summary>
     public class OtpRequestInformation
     {
         public RemedyProperties RemedyProperties { get; }
         public string Otp { get; set; }
 
-        /// <summary>
-        /// The RADIUS state of a pending challenge, or null.
-        /// </summary>
         public string State { get; }
 
         public bool SendPassword { get; }
