@@ -72,8 +72,8 @@ namespace Shared.Client.Service
             var secureStorage = appConfig.SecureStorage;
             var timeouts = settings.TimeoutSettings;
 
-            var actionCenter = new ActionCenter();
             var tokenProvider = new TokenProvider();
+            var actionCenter = new ServiceActionCenter(tokenProvider);
             var certificateProvider = new CertificateProvider(secureStorage);
             var systemInformationProvider = new SystemInformationProvider(settings);
             var untrustedClaimsHandler = new UntrustedClaimsHandler(systemInformationProvider);
@@ -82,7 +82,7 @@ namespace Shared.Client.Service
 
             var proxyTunDevice = new ProxyTunDevice();
             var loginLogicFactory = new LoginLogicFactory(controllerApi, actionCenter, new ProviderHandlerFactory(),
-                settings, certificateProvider, secureStorage);
+                settings, certificateProvider, secureStorage, actionCenter.Configurator);
             var tunDriverLogicFactory = new TunDriverLogicFactory(proxyTunDevice, certificateProvider);
             var remedyLogicFactory = new RemedyLogicFactory(actionCenter, controllerApi, tokenProvider,
                 untrustedClaimsHandler, new SecurityKeyClient(SecurityKeyPort, timeouts.ConnectionTimeout));

@@ -98,7 +98,7 @@ namespace Security.Tests
 
             var providers = _api.RetrieveProviderNames(_url);
 
-            Assert.Equal(new[] { "Local", "Saml" }, providers.Select(p => p.Name));
+            Assert.Equal(new[] { "Local", "Saml", "Certificate" }, providers.Select(p => p.Name));
             Assert.IsType<CredentialProvider>(providers[0]);
             Assert.EndsWith("/saml", ((SamlProvider) providers[1]).RedirectUrl);
             Assert.Equal("Local", _api.FetchIdentityProviderById(ControllerStandInFixture.LocalId).Name);
@@ -204,7 +204,7 @@ namespace Security.Tests
                 Assert.Throws<IOException>(() => _api.RetrieveProviderNames(_url));
                 Assert.True(_api.MigrateNextCaCertificate(_url));
                 Assert.Equal(next, _app.SecureStorage.FetchCaCertificate(_url.Url.Host));
-                Assert.Equal(2, _api.RetrieveProviderNames(_url).Count);
+                Assert.Equal(3, _api.RetrieveProviderNames(_url).Count);
                 Assert.False(_api.MigrateNextCaCertificate(_url));
             }
         }

@@ -18,6 +18,8 @@ namespace Shared.Client.Logic.IdentityProviders
                     return json.ToObject<CredentialProvider>();
                 case "saml":
                     return json.ToObject<SamlProvider>();
+                case "certificate":
+                    return json.ToObject<CertificateIdentityProvider>();
                 default:
                     return null;
             }

@@ -1,4 +1,5 @@
 using Newtonsoft.Json.Linq;
+using Shared.Client.App;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
@@ -237,6 +238,31 @@ namespace Shared.Client.Service.AppConnection
         public void ReinitializeConnections()
         {
             Consumer.ReinitializeConnections();
+        }
+
+        private ServiceActionCenter ServiceMode => (ServiceActionCenter) Consumer;
+
+        public void SetControllerUrl(String url)
+        {
+            ServiceMode.Configurator.SetControllerUrl(url);
+        }
+
+        public void Login(String username, String password, String providerName)
+        {
+            ServiceMode.Configurator.Login(username, password, providerName);
+        }
+
+        public LiveAppStatusContract GetAppStatus()
+        {
+            var tokens = ServiceMode.Tokens;
+            var status = Consumer.ConnectionStatus;
+            return new LiveAppStatusContract
+            {
+                StateName = status.ToString().ToLowerInvariant(),
+                EntitlementTokens = new EntitlementTokensContract { Tokens = tokens.AuthorizationData?.Tokens.Select(t => t.Raw).ToArray() ?? new String[0] },
+                ClaimsToken = new ClaimsTokenContract { Tokens = tokens.ClaimsToken?.Token },
+                IsComplete = status.IsLoggedIn() && status != ConnectionStatus.Connecting
+            };
         }
     }
 }

@@ -169,5 +169,42 @@ namespace Shared.Client.Service.AppConnection
                 _logic.ConfirmVersionUpdate();
             }
         }
+
+        public void setControllerUrl(String controllerUrl)
+        {
+            Log.Debug($"received setControllerUrl '{controllerUrl}'");
+            lock (_logic)
+            {
+                _logic.SetControllerUrl(controllerUrl);
+            }
+        }
+
+        public void login(String username, String password, String providerName)
+        {
+            Log.Debug($"received login of '{username}' with provider '{providerName}'");
+            lock (_logic)
+            {
+                _logic.Login(username, password, providerName);
+            }
+        }
+
+        public object getAppStatus()
+        {
+            Log.Debug("received getAppStatus");
+            lock (_logic)
+            {
+                return _logic.GetAppStatus();
+            }
+        }
+
+        [AllowOnlyOnMainConnection(true)]
+        public void exit()
+        {
+            Log.Info("Exit request received from service-mode client.");
+            lock (_logic)
+            {
+                _logic.Shutdown();
+            }
+        }
     }
 }

@@ -2,13 +2,16 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Shared.Client.App;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Controller.Factory;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Remedy;
 using Shared.Client.Logic.Components.Ui;
@@ -48,6 +51,8 @@ namespace Shared.Client.Logic.Components.Login
             Authenticate,
             WaitToken,
             SignIn,
+            WaitOtp,
+            Onboard,
             Authorize,
             Done
         }
@@ -62,6 +67,9 @@ namespace Shared.Client.Logic.Components.Login
         private readonly ConcurrentQueue<System.Action> _inputs = new ConcurrentQueue<System.Action>();
         private readonly object _screenLock = new object();
         private readonly Dictionary<Step, System.Action> _steps;
+        private readonly ConfiguratorManager _configurator;
+        private readonly HashSet<IAction> _answered = new HashSet<IAction>();
+        private int _answeredVersion;
 
         private Step _step = Step.ChooseController;
         private bool _autoLogin;
@@ -74,13 +82,16 @@ namespace Shared.Client.Logic.Components.Login
         private ErrorMessage _firstScreenMessage;
         private ControllerUrlAction _controllerUrlAction;
         private IdentityProviderAction _providerAction;
+        private OnBoardingOtpAction _otpAction;
         private ProviderHandler _handler;
         private volatile bool _disposed;
 
         public LoginLogic(LoginData loginData, bool shouldAutoLogin, string encodedMimeUrl, ControllerApi controllerApi,
             IActionCenterProvider actionCenter, ProviderHandlerFactory providerHandlerFactory,
-            ISettingsManager settingsManager, ICertificateProvider certificateProvider, ISecureStorage secureStorage)
+            ISettingsManager settingsManager, ICertificateProvider certificateProvider, ISecureStorage secureStorage,
+            ConfiguratorManager configurator = null)
         {
+            _configurator = configurator;
             _loginData = loginData;
             _autoLogin = shouldAutoLogin;
             _mimeUrl = string.IsNullOrEmpty(encodedMimeUrl) ? null : encodedMimeUrl;
@@ -94,7 +105,8 @@ namespace Shared.Client.Logic.Components.Login
             {
                 [Step.ChooseController] = ChooseController, [Step.ConnectController] = ConnectController,
                 [Step.ChooseProvider] = ChooseProvider, [Step.FetchProvider] = FetchProvider,
-                [Step.Authenticate] = Authenticate, [Step.SignIn] = SignIn, [Step.Authorize] = Authorize
+                [Step.Authenticate] = Authenticate, [Step.SignIn] = SignIn, [Step.Onboard] = Onboard,
+                [Step.Authorize] = Authorize
             };
         }
 
@@ -109,6 +121,7 @@ namespace Shared.Client.Logic.Components.Login
                 _firstScreenMessage = loginErrorMessage;
             }
 
+            AnswerFromService();
             while (!_disposed && _inputs.TryDequeue(out var input))
             {
                 input();
@@ -452,23 +465,27 @@ namespace Shared.Client.Logic.Components.Login
                 return;
             }
 
-            if (_handler is CredentialsHandler credentials && (credentials.GotoControllerUrl || credentials.GotoProvider))
+            if (_handler.GotoControllerUrl || _handler.GotoProvider)
             {
-                _autoLogin = false;
-                if (credentials.GotoControllerUrl)
-                {
-                    ShowControllerScreen(null);
-                }
-                else
-                {
-                    _askProvider = true;
-                    ShowProviderScreen(null);
-                }
-
+                GoBack(_handler.GotoControllerUrl);
                 return;
             }
 
             _step = Step.SignIn;
+        }
+
+        private void GoBack(bool toControllerUrl)
+        {
+            _autoLogin = false;
+            if (toControllerUrl)
+            {
+                ShowControllerScreen(null);
+            }
+            else
+            {
+                _askProvider = true;
+                ShowProviderScreen(null);
+            }
         }
 
         private void SignIn()
@@ -483,12 +500,90 @@ namespace Shared.Client.Logic.Components.Login
                         response.PasswordWarning.Expires));
                 }
             }
+            catch (OnBoardingOtpException e)
+            {
+                StartOnBoarding(e);
+                return;
+            }
             catch (Exception e)
             {
                 Refuse(e);
                 return;
             }
 
+            KeepCredentials(provider);
+            _step = Step.Authorize;
+        }
+
+        /// <summary>
+        /// The controller wants an OTP authenticator enrolled on this device first.
+        /// </summary>
+        private void StartOnBoarding(OnBoardingOtpException e)
+        {
+            OtpSeed seed;
+            try
+            {
+                seed = (OtpSeed) _controllerApi.InitializeOnBoardingOtpSeed(_loginData.ControllerUrl, _loginData.DeviceInfo,
+                    _loginData.IdentityProvider);
+            }
+            catch (ErrorMessageException error)
+            {
+                Refuse(error);
+                return;
+            }
+
+            var url = seed?.OtpAuthUrl ?? "";
+            _otpAction = new OnBoardingOtpAction
+            {
+                Message = e.OtpMessage, Secret = seed?.Secret, Barcode = seed?.Barcode, OtpAuthUrl = seed?.OtpAuthUrl,
+                Push = url.StartsWith("otpauth://push"), FIDO2 = url.StartsWith("otpauth://fido2"),
+                IdentityProviderName = _loginData.IdentityProvider.Name, ControllerUrl = _candidateUrl
+            };
+            _otpAction.OnUserInput += () => _inputs.Enqueue(OnOtpEntered);
+            _step = Step.WaitOtp;
+            Show(_otpAction);
+        }
+
+        private void OnOtpEntered()
+        {
+            if (_step != Step.WaitOtp || _otpAction == null)
+            {
+                return;
+            }
+
+            if (_otpAction.GotoControllerUrl || _otpAction.GotoProvider)
+            {
+                GoBack(_otpAction.GotoControllerUrl);
+            }
+            else
+            {
+                _step = Step.Onboard;
+            }
+        }
+
+        /// <summary>
+        /// A refused code shows the reason on the enrolment screen, for another try.
+        /// </summary>
+        private void Onboard()
+        {
+            var provider = _loginData.IdentityProvider;
+            try
+            {
+                var response = _controllerApi.CoreApi.OnBoardWithOtp(provider, _loginData.DeviceInfo, _otpAction.Otp, null, 0);
+                _controllerApi.HandlePostAuthentication(response, ControllerOnBoarding.DistinguishedOnBoardingCookieKey(
+                    _certificateProvider.CaCertificate, provider, _loginData.DeviceInfo, true));
+            }
+            catch (Exception e)
+            {
+                Log.Warn($"OTP enrolment was refused: {e.Message}");
+                _otpAction.PinErrorMessage = new ErrorMessage(RefusalMessage(e));
+                _step = Step.WaitOtp;
+                Show(_otpAction);
+                return;
+            }
+
+            provider.DiscardToken();
+            Remove(ref _otpAction);
             KeepCredentials(provider);
             _step = Step.Authorize;
         }
@@ -689,6 +784,42 @@ namespace Shared.Client.Logic.Components.Login
             }
         }
 
+        /// <summary>
+        /// Service mode: each login screen is answered once from the client's last login values.
+        /// </summary>
+        private void AnswerFromService()
+        {
+            if (_configurator?.HasValues != true || !(_actionCenter is ActionCenter center))
+            {
+                return;
+            }
+
+            if (_answeredVersion != _configurator.Version)
+            {
+                _answeredVersion = _configurator.Version;
+                _answered.Clear();
+            }
+
+            foreach (var screen in center.GetPendingConsumerActions().OfType<ILoginAction>())
+            {
+                if (!_answered.Add(screen))
+                {
+                    continue;
+                }
+
+                try
+                {
+                    screen.PlapResponse(_configurator);
+                }
+                catch (Exception e)
+                {
+                    Log.Warn($"A login screen refuses service mode: {e.Message}");
+                    screen.ErrorMessage = new ErrorMessage(e.Message);
+                    _actionCenter.RequestNewInput(screen);
+                }
+            }
+        }
+
         private void RemoveScreens()
         {
             RemoveControllerScreen();
@@ -717,6 +848,7 @@ namespace Shared.Client.Logic.Components.Login
 
         private void CleanUpHandler()
         {
+            Remove(ref _otpAction);
             _handler?.CleanUp();
             _handler = null;
             _loginData.Handler = null;

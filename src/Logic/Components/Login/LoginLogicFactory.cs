@@ -1,3 +1,4 @@
+using Shared.Client.App;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Ui.Interfaces;
@@ -14,11 +15,13 @@ namespace Shared.Client.Logic.Components.Login
         private readonly ISettingsManager _settingsManager;
         private readonly ICertificateProvider _certificateProvider;
         private readonly ISecureStorage _secureStorage;
+        private readonly ConfiguratorManager _configurator;
 
         public LoginLogicFactory(ControllerApi controllerApi, IActionCenterProvider actionCenterProvider,
             ProviderHandlerFactory providerHandlerFactory, ISettingsManager settingsManager,
-            ICertificateProvider certificateProvider, ISecureStorage secureStorage)
+            ICertificateProvider certificateProvider, ISecureStorage secureStorage, ConfiguratorManager configurator = null)
         {
+            _configurator = configurator;
             _controllerApi = controllerApi;
             _actionCenterProvider = actionCenterProvider;
             _providerHandlerFactory = providerHandlerFactory;
@@ -30,7 +33,7 @@ namespace Shared.Client.Logic.Components.Login
         public LoginLogic Create(LoginData loginData, bool shouldAutoLogin, string encodedMimeUrl)
         {
             return new LoginLogic(loginData, shouldAutoLogin, encodedMimeUrl, _controllerApi, _actionCenterProvider,
-                _providerHandlerFactory, _settingsManager, _certificateProvider, _secureStorage);
+                _providerHandlerFactory, _settingsManager, _certificateProvider, _secureStorage, _configurator);
         }
     }
 }

@@ -24,10 +24,6 @@ namespace Shared.Client.Logic.IdentityProviders.Handler
             _actionCenter = actionCenter;
         }
 
-        public bool GotoControllerUrl { get; private set; }
-
-        public bool GotoProvider { get; private set; }
-
         private CredentialProvider CredentialProvider => (CredentialProvider) Provider;
 
         public override void CleanUp()

@@ -12,6 +12,13 @@ namespace Shared.Client.Logic.IdentityProviders.Handler
     {
         public IdentityProvider Provider { get; }
 
+        /// <summary>
+        /// Set by the last answer of the provider's screen: the user asked to go back instead.
+        /// </summary>
+        public bool GotoControllerUrl { get; protected set; }
+
+        public bool GotoProvider { get; protected set; }
+
         protected ProviderHandler(IdentityProvider provider)
         {
             Provider = provider;

@@ -165,7 +165,7 @@ namespace Shared.Client.Logic.Components.Controller.Factory
             var credentials = (provider as CredentialProvider)?.Credentials;
             return Body(("username", credentials?.Username), ("password", credentials?.Password),
                 ("samlResponse", (provider as SamlProvider)?.Token), ("deviceId", deviceInfo?.DeviceId),
-                ("hostname", deviceInfo?.HostName), ("operatingSystem", deviceInfo?.OperatingSystem));
+                ("signedData", (provider as CertificateIdentityProvider)?.SignedData), ("hostname", deviceInfo?.HostName), ("operatingSystem", deviceInfo?.OperatingSystem));
         }
 
         private static JObject Body(params (string Name, object Value)[] fields)
