@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Newtonsoft.Json;
@@ -35,7 +36,15 @@ namespace Examples.ServiceLogin
 
             Console.WriteLine(status);
             Console.WriteLine(JsonConvert.SerializeObject(rpc.RootContract, Formatting.Indented));
-            service.Exit();
+            try
+            {
+                service.Exit();
+            }
+            catch (IOException)
+            {
+                // The service may close the connection before its answer to exit arrives.
+            }
+
             return status.IsComplete ? 0 : 1;
         }
     }
