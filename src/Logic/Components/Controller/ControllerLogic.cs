@@ -178,17 +178,9 @@ namespace Shared.Client.Logic.Components.Controller
             Log.Info("Claims token has expired. Renewing it through the identity provider.");
             var provider = _loginData.IdentityProvider;
             var useUi = !(provider is CredentialProvider credentialProvider && credentialProvider.Credentials != null);
-            try
-            {
-                _waitingForProvider = true;
-                handler.RenewToken(0, () => _providerDone = true, useUi);
-                return null;
-            }
-            catch (NotImplementedException)
-            {
-                _waitingForProvider = false;
-                return RenewClaimsToken;
-            }
+            _waitingForProvider = true;
+            handler.RenewToken(0, () => _providerDone = true, useUi);
+            return null;
         }
 
         private void Run(Action job, Time currentTime)

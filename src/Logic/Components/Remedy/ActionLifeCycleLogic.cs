@@ -303,14 +303,7 @@ namespace Shared.Client.Logic.Components.Remedy
         {
             var id = enterPassword.ActionIdentifier;
             var properties = enterPassword.RemedyProperties;
-            IRemedyAction action = null;
-            try
-            {
-                action = _loginData?.Handler?.CreateEnterPasswordAction(enterPassword.Message, properties);
-            }
-            catch (NotImplementedException)
-            {
-            }
+            var action = _loginData?.Handler?.CreateEnterPasswordAction(enterPassword.Message, properties);
 
             switch (action ?? new EnterPasswordCredentialsAction(enterPassword.Message, properties))
             {

@@ -35,19 +35,10 @@ namespace Shared.Client.Logic.IdentityProviders.Handler
         /// <summary>
         /// Obtains a new provider token and calls done when finished, with or without a token.
         /// </summary>
-        public virtual void RenewToken(int timeLeft, Action done, bool useUi = true)
-        {
-            throw new NotImplementedException();
-        }
+        public abstract void RenewToken(int timeLeft, Action done, bool useUi = true);
 
-        public virtual void DisplayErrorMessage(ErrorMessage error)
-        {
-            throw new NotImplementedException();
-        }
+        public abstract void DisplayErrorMessage(ErrorMessage error);
 
-        public virtual IRemedyAction CreateEnterPasswordAction(string message, RemedyProperties remedyProperties)
-        {
-            throw new NotImplementedException();
-        }
+        public abstract IRemedyAction CreateEnterPasswordAction(string message, RemedyProperties remedyProperties);
     }
 }
