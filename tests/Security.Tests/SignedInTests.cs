@@ -24,6 +24,7 @@ using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserApproval;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Provider;
+using Shared.Client.Service.AppConnection.Contracts;
 using Shared.Client.Tokens;
 using Shared.Utility.Version;
 using Stubs.Servers;
@@ -128,6 +129,10 @@ namespace Security.Tests
             otp.SubmitPin(Totp.Code(Pending<OtpSeedInformationAction>().Secret, DateTimeOffset.UtcNow));
             Until(() => Pending<OtpAction>() == null, remedies.Process);
             Assert.NotEqual(before, _tokens.ClaimsToken.Info.TokenId);
+
+            var seed = Pending<OtpSeedInformationAction>();
+            seed.SubmitResponse(new Newtonsoft.Json.Linq.JObject().ToObject(seed.ContractType) as LiveActionContract);
+            Until(() => Pending<OtpSeedInformationAction>() == null, remedies.Process);
         }
 
         [Fact]

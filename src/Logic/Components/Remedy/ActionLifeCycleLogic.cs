@@ -20,6 +20,7 @@ using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Client.Resources;
 using Shared.Client.Service.AppConnection.Contracts;
 using Shared.Debug;
 using Shared.Http.Exceptions;
@@ -223,7 +224,7 @@ namespace Shared.Client.Logic.Components.Remedy
                     if (!string.IsNullOrEmpty(seed?.Secret))
                     {
                         Acknowledged(id + "#seed", new OtpSeedInformationAction(
-                            "Add this secret to your authenticator app, then enter its code.", seed.Secret, seed.Barcode, seed.OtpAuthUrl));
+                            I18NHelper.Localize("Otp.AddSecret"), seed.Secret, seed.Barcode, seed.OtpAuthUrl));
                     }
 
                     var method = OtpMethod.FromSeed(seed);
@@ -281,9 +282,9 @@ namespace Shared.Client.Logic.Components.Remedy
             action.OnUserInput += () => _work.Enqueue(() =>
             {
                 var claims = _untrustedClaimsHandler.UntrustedClaimsToken;
-                if (string.IsNullOrWhiteSpace(action.Reason) || claims == null)
+                if (action.Reason == null || claims == null)
                 {
-                    action.ErrorMessage = new ErrorMessage("Enter a reason.");
+                    action.ErrorMessage = new ErrorMessage(I18NHelper.Localize("Remedy.EnterReason"));
                     _actionCenter.RequestNewInput(action);
                     return;
                 }

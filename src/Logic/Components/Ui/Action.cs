@@ -13,7 +13,7 @@ namespace Shared.Client.Logic.Components.Ui
     public abstract class Action<TContract> : IAction where TContract : LiveActionContract
     {
         private ActionState _state;
-        public Type ContractType => typeof(TContract);
+        public virtual Type ContractType => typeof(TContract);
         public event Action OnStateUpdated;
         public event OnUserInputDelegate OnUserInput;
         public event OnCancelDelegate OnCancel;

@@ -6,6 +6,7 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
     public abstract class SystemInformationAction : Action<LiveSystemInformationContract>
     {
         public string Message { get; }
+        public override System.Type ContractType => CreateContract().GetType();
 
         protected SystemInformationAction(string message)
         {
