@@ -85,7 +85,11 @@ namespace Security.Tests
                 ["identityProvider"] = new JObject { ["selectedProvider"] = "Local" },
                 ["credentials"] = new JObject { ["username"] = "alice", ["password"] = "alice-pass", ["rememberMe"] = true }
             };
-            var connected = Until(model => model.Status == "connected", answers);
+            var connected = Until(model => model.Status == "connected" && HasTask(model, "motd"), answers);
+            var motd = connected.Tasks.Cast<JObject>().Single(t => (string) t["type"] == "motd");
+            Assert.Equal("Welcome", (string) motd["message"]);
+            _ui.SetTaskResult((string) motd["id"], new JObject());
+            Until(model => !HasTask(model, "motd"), answers);
             var site = (JObject) connected.Services.Single();
             Assert.Equal(("site1", true), ((string) site["name"], (bool) site["connected"]));
             Assert.Equal(("Alice Example", "Local"), (connected.User.Name, connected.IdentityProviderName));

@@ -615,7 +615,11 @@ namespace Shared.Client.Logic.Components.Login
         {
             try
             {
-                _controllerApi.UpdateEntitlementTokens();
+                var motd = _controllerApi.UpdateEntitlementTokens()?.MessageOfTheDay;
+                if (!string.IsNullOrEmpty(motd))
+                {
+                    _loginData.Consumables.Add(new MotdConsumable(motd));
+                }
                 if (!_controllerApi.UpdateVpnCertificate(_loginData.ControllerUrl))
                 {
                     Refuse(new ErrorMessageException(I18NHelper.Localize("Login.VpnCertificateFailed")));
