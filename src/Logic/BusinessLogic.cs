@@ -218,6 +218,7 @@ namespace Shared.Client.Logic
             _actionCenterProvider.DeviceRingfence = authorizationData.RingfenceRules.Count > 0;
             _actionCenterProvider.RingfenceRules = authorizationData.RingfenceRules;
             _actionCenterProvider.Entitlements = authorizationData.UiInfos;
+            _currentServices = new List<VpnService>(); // the next tick sets the new entries' connected gateways
 
             Log.Trace("Client auto-update URL '" + authorizationData.ClientUpdateUrl + "'");
 
@@ -711,6 +712,11 @@ namespace Shared.Client.Logic
             if (VpnService.AreServicesEqual(newServices, _currentServices) == false)
             {
                 _actionCenterProvider.Services = newServices;
+                foreach (var info in _actionCenterProvider.Entitlements)
+                {
+                    info.ConnectedGateWay = newServices.FirstOrDefault(service => service.Name == info.SiteName)?.ConnectedGateway;
+                }
+                _actionCenterProvider.Entitlements = _actionCenterProvider.Entitlements;
             }
 
             _currentServices = newServices;

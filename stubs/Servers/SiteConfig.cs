@@ -1,6 +1,7 @@
 // Part of the stand-in for the controller (the server that authenticates users and issues tokens
 // and VPN certificates) and the gateway, not the product.
 using System.Collections.Generic;
+using System.Text.Json.Nodes;
 
 namespace Stubs.Servers
 {
@@ -10,6 +11,7 @@ namespace Stubs.Servers
         public List<string> Routes { get; set; } = new List<string>();
         public bool EntitlementBasedRouting { get; set; }
         public List<string> DynamicRoutes { get; set; } = new List<string>();
+        public List<JsonObject> Entitlements { get; set; } = new List<JsonObject>();
         public List<GatewayConfig> Gateways { get; set; } = new List<GatewayConfig>();
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text.Json.Nodes;
 using System.Security.Cryptography.X509Certificates;
 using Shared.Client.App.Configuration;
 using Shared.Client.DeviceClaims;
@@ -35,7 +36,7 @@ namespace Security.Tests
             config.IdentityProviders.Add(new IdentityProviderConfig { Id = Guid.NewGuid(), Name = "Certificate", Type = "certificate" });
             config.Users.Add(new UserConfig { Username = "alice", Password = "alice-pass", FirstName = "Alice", LastName = "Example", Sites = { "site1" } });
             config.Users.Add(new UserConfig { Username = "carol", Password = "carol-pass", Sites = { "site1" }, OnboardOtp = true });
-            config.Sites.Add(new SiteConfig { Name = "site1", Routes = { "192.0.2.0/24" }, Gateways = { new GatewayConfig { Name = "gw1", Port = 9443 } } });
+            config.Sites.Add(new SiteConfig { Name = "site1", Routes = { "192.0.2.0/24" }, Entitlements = { new JsonObject { ["displayName"] = "Web servers" } }, Gateways = { new GatewayConfig { Name = "gw1", Port = 9443 } } });
             config.DeviceClaims.OnDemand.Add("hostname");
             config.DeviceClaims.Scripts.Add(new DeviceScriptConfig { Name = "os-release", Content = "uname -s" });
             return config;

@@ -480,7 +480,8 @@ namespace Stubs.Servers.Controller
             }
 
             var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var tokens = Config.Sites.Where(site => user.Sites.Contains(site.Name)).Select(site => Jwt.Sign(new JsonObject
+            var sites = Config.Sites.Where(site => user.Sites.Contains(site.Name)).ToList();
+            var tokens = sites.Select(site => Jwt.Sign(new JsonObject
             {
                 ["jti"] = Guid.NewGuid().ToString(),
                 ["iat"] = now,
@@ -492,6 +493,7 @@ namespace Stubs.Servers.Controller
             return new
             {
                 entitlementTokens = tokens,
+                entitlements = sites.ToDictionary(site => site.Name, site => site.Entitlements),
                 messageOfTheDay = Config.Controller.MessageOfTheDay,
                 clientUpdateUrl = Config.Controller.ClientUpdateUrl,
                 ringfenceRules = new object[0]

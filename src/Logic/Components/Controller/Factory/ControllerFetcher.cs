@@ -152,7 +152,8 @@ namespace Shared.Client.Logic.Components.Controller.Factory
                 UiInfos = tokens.Select(token => new LiveEntitlementsInfo
                 {
                     SiteName = token.SiteInfo.Name,
-                    Entitlements = new List<LiveEntitlementEntryContract>()
+                    Entitlements = json["entitlements"]?[token.SiteInfo.Name]?.ToObject<List<LiveEntitlementEntryContract>>()
+                        ?? new List<LiveEntitlementEntryContract>()
                 }).ToList(),
                 RingfenceRules = json["ringfenceRules"]?.ToObject<List<RingfenceRuleContract>>() ?? new List<RingfenceRuleContract>(),
                 MessageOfTheDay = (string) json["messageOfTheDay"],
