@@ -8,6 +8,7 @@ namespace Stubs.Servers
     public class SiteConfig
     {
         public string Name { get; set; }
+        public string Ip4 { get; set; }
         public List<string> Routes { get; set; } = new List<string>();
         public bool EntitlementBasedRouting { get; set; }
         public List<string> DynamicRoutes { get; set; } = new List<string>();

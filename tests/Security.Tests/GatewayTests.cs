@@ -32,6 +32,9 @@ namespace Security.Tests
         public GatewayFixture()
         {
             Config = ControllerStandInFixture.Config(4);
+            Config.Sites[0].Ip4 = "100.64.0.2";
+            Config.Sites[0].EntitlementBasedRouting = true;
+            Config.Sites[0].DynamicRoutes.Add("198.51.100.0/24");
             Controller = ControllerStandIn.Start(Config, 0);
             Gateway = GatewayStandIn.Start(Controller, Config.Sites[0], Config.Sites[0].Gateways[0], 0);
         }
@@ -127,6 +130,7 @@ namespace Security.Tests
             Assert.Equal("gw1", _sites.GetServices(true).Single().ConnectedGateway);
             Assert.Equal(LogicStatus.Idle, _sites.Status);
             Assert.Equal("True:site1", _settings.Last());
+            Assert.True(Tick(() => _device.GetSiteRoutes(1).Contains("198.51.100.0/24")));
 
             _fixture.Gateway.DropConnections();
             Assert.True(Tick(() => statuses.Contains(TunSiteStatus.Down)));

@@ -13,7 +13,10 @@ using Newtonsoft.Json.Linq;
 using Shared.Base.Stream;
 using Shared.Client.App.Configuration;
 using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Remedy;
+using Shared.Client.Logic.Components.Remedy.Types;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -42,6 +45,8 @@ namespace Security.Tests
         private readonly ControllerStandIn _standIn;
         private readonly ControllerApi _api;
         private readonly LoginLogic _login;
+        private readonly LoginData _loginData;
+        private readonly UntrustedClaimsHandler _claims;
 
         public SignInTests(ControllerStandInFixture fixture)
         {
@@ -49,10 +54,11 @@ namespace Security.Tests
             var app = new AppConfiguration(_folder);
             var certificates = new CertificateProvider(app.SecureStorage);
             var system = new SystemInformationProvider(app.SettingsManager);
-            _api = new ControllerApi(app.SecureStorage, certificates, _tokens, new UntrustedClaimsHandler(system), 5);
+            _claims = new UntrustedClaimsHandler(system);
+            _api = new ControllerApi(app.SecureStorage, certificates, _tokens, _claims, 5);
             var link = "vpnclient://login?controllerUrl=" + Uri.EscapeDataString(_standIn.Url.ToString());
             _login = new LoginLogicFactory(_api, _actionCenter, new Browser(), app.SettingsManager, certificates, app.SecureStorage)
-                .Create(new LoginData(system.DeviceInfo), false, link);
+                .Create(_loginData = new LoginData(system.DeviceInfo), false, link);
         }
 
         public void Dispose()
@@ -137,6 +143,20 @@ namespace Security.Tests
                 Assert.Equal(I18NHelper.Localize("Login.CertificateUnusable"), screen.ErrorMessage.Message);
                 screen.Submit(screen.Certificates.FindIndex(c => c.Id == thumbprint));
                 Finish("alice");
+
+                // Signed in by certificate: its password prompt and an OTP enrolment without a password.
+                var remedies = new RemedyLogicFactory(_actionCenter, _api, _tokens, _claims, null).Create(_loginData);
+                var before = _tokens.ClaimsToken.Info.TokenId;
+                remedies.Consume(new RemedyEnterPassword("Confirm", new RemedyProperties("pw", _loginData.IdentityProvider.Id), "a1"));
+                remedies.Consume(new RemedyOtp("Set up", new RemedyProperties("new", ControllerStandInFixture.LocalId), "a2"));
+                T Pending<T>() { remedies.Process(null); return _actionCenter.GetPendingConsumerActions().OfType<T>().SingleOrDefault(); }
+                Until(() => Pending<EnterPasswordCertificateAction>() != null);
+                Pending<EnterPasswordCertificateAction>().Submit();
+                Until(() => Pending<EnterPasswordCertificateAction>() == null);
+                Assert.NotEqual(before, _tokens.ClaimsToken.Info.TokenId);
+                Until(() => Pending<OtpSeedInformationAction>() != null && !Pending<OtpAction>().Processing);
+                Pending<OtpAction>().SubmitPin(Totp.Code(Pending<OtpSeedInformationAction>().Secret, DateTimeOffset.UtcNow));
+                Until(() => Pending<OtpAction>() == null);
             }
             finally
             {

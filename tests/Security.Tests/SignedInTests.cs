@@ -24,6 +24,7 @@ using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserApproval;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Provider;
+using Shared.Client.Resources;
 using Shared.Client.Service.AppConnection.Contracts;
 using Shared.Client.Tokens;
 using Shared.Utility.Version;
@@ -199,6 +200,7 @@ namespace Security.Tests
 
             action.SubmitPassword("wrong");
             Until(() => ErrorMessage.HasError(action.ErrorMessage), remedies.Process);
+            Assert.Equal(I18NHelper.Localize("Error.InvalidPassword"), action.ErrorMessage.Message);
             action.SubmitPassword("alice-pass");
             Until(() => Pending<EnterPasswordCredentialsAction>() == null, remedies.Process);
 

@@ -341,10 +341,14 @@ namespace Stubs.Servers.Controller
         private object EnterPassword(HttpRequest request, JsonObject body)
         {
             var claims = Authenticate(request);
-            CheckProvider(body);
-            if (CheckPassword(claims["sub"].GetValue<string>(), Text(body, "password", true)) == null)
+            var username = claims["sub"].GetValue<string>();
+            var password = Text(body, "password", true);
+            // A certificate provider's password is the certificate's signed data, as at its sign-in.
+            var user = CheckProvider(body)?.Type == "certificate"
+                ? CheckSignedData(JsonNode.Parse(password) as JsonObject) : CheckPassword(username, password);
+            if (user == null || !Same(user.Username, username))
             {
-                throw new ApiException(401, "Wrong password.");
+                throw new ApiException(422, "Wrong password.");
             }
 
             var changes = new Dictionary<string, JsonNode> { ["password" + Text(body, "claimSuffix", false)] = true };
@@ -421,7 +425,9 @@ namespace Stubs.Servers.Controller
                 return new { secret = (string)null, barcode = (string)null, otpAuthUrl = enrolled };
             }
 
-            var user = CheckPassword(username, Text(body, "password", true));
+            // Without a password the claims token names the user.
+            var password = Text(body, "password", false);
+            var user = password == null ? FindUser(username) : CheckPassword(username, password);
             if (user == null)
             {
                 throw new ApiException(401, "Wrong password.");
@@ -511,7 +517,7 @@ namespace Stubs.Servers.Controller
                 tunnel = new
                 {
                     name = site.Name,
-                    ip4 = (string)null,
+                    ip4 = site.Ip4,
                     ip6 = (string)null,
                     routes = site.Routes,
                     excludedRoutes = new string[0],
@@ -597,13 +603,16 @@ namespace Stubs.Servers.Controller
             return _standIn.TrustedCas.Select(ca => ca.Key);
         }
 
-        private void CheckProvider(JsonObject body)
+        private IdentityProviderConfig CheckProvider(JsonObject body)
         {
             var id = Text(body, "providerId", false);
-            if (id != null && !(Guid.TryParse(id, out var guid) && Config.IdentityProviders.Any(p => p.Id == guid)))
+            var provider = Guid.TryParse(id, out var guid) ? Config.IdentityProviders.FirstOrDefault(p => p.Id == guid) : null;
+            if (id != null && provider == null)
             {
                 throw new ApiException(400, "Unknown identity provider '" + id + "'.");
             }
+
+            return provider;
         }
 
         private UserConfig CheckPassword(string username, string password)
