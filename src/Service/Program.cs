@@ -81,11 +81,12 @@ namespace Shared.Client.Service
                 untrustedClaimsHandler, timeouts.ConnectionTimeout);
 
             var proxyTunDevice = new ProxyTunDevice();
+            var securityKey = new SecurityKeyClient(SecurityKeyPort, timeouts.ConnectionTimeout);
             var loginLogicFactory = new LoginLogicFactory(controllerApi, actionCenter, new ProviderHandlerFactory(),
-                settings, certificateProvider, secureStorage, actionCenter.Configurator);
+                settings, certificateProvider, secureStorage, actionCenter.Configurator, securityKey);
             var tunDriverLogicFactory = new TunDriverLogicFactory(proxyTunDevice, certificateProvider);
             var remedyLogicFactory = new RemedyLogicFactory(actionCenter, controllerApi, tokenProvider,
-                untrustedClaimsHandler, new SecurityKeyClient(SecurityKeyPort, timeouts.ConnectionTimeout));
+                untrustedClaimsHandler, securityKey);
             var controllerLogicFactory = new ControllerLogicFactory(controllerApi, tokenProvider, certificateProvider,
                 secureStorage);
             var sitesLogicFactory = new SitesLogicFactory(proxyTunDevice, timeouts, tokenProvider,

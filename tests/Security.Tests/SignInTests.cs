@@ -185,6 +185,22 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void AnEnrolmentByPushWaitsForTheApprovalAndADenialAsksAgain()
+        {
+            _standIn.Config.Users.Add(new Stubs.Servers.UserConfig { Username = "dan", Password = "dan-pass", Sites = { "site1" }, OnboardOtp = true });
+            ControllerConsole.Run(_standIn, "enable-push dan", TextWriter.Null);
+            Next<CredentialsLoginAction>("Local").Submit("dan", "dan-pass", false);
+            var enrol = Next<OnBoardingOtpAction>("Local");
+            Assert.True(enrol.Push && enrol.WaitingPush);
+
+            ControllerConsole.Run(_standIn, "deny-push dan", TextWriter.Null);
+            Next<OnBoardingOtpAction>("Local", s => ErrorMessage.HasError(s.PinErrorMessage));
+            ControllerConsole.Run(_standIn, "approve-push dan", TextWriter.Null);
+            enrol.Submit();
+            Finish("dan");
+        }
+
+        [Fact]
         public void AServiceModeClientSignsInWithoutScreensAfterAWrongPassword()
         {
             var site = _standIn.Config.Sites[0];

@@ -255,6 +255,13 @@ namespace Stubs.Servers.Controller
                     throw new ApiException(400, "No sign-in awaits OTP onboarding on this device.");
                 }
 
+                // A user with a security key or push enrols with it, named as for the OTP prompt.
+                var enrolled = Enrolled(username);
+                if (enrolled != null && !enrolled.StartsWith("otpauth://totp"))
+                {
+                    return new { secret = (string)null, barcode = (string)null, otpAuthUrl = enrolled };
+                }
+
                 var secret = Totp.NewSecret();
                 _onboardingSeeds[deviceId] = secret;
                 return Seed(username, secret);
@@ -264,24 +271,39 @@ namespace Stubs.Servers.Controller
         private object Onboard(JsonObject body)
         {
             var deviceId = Text(body, "deviceId", false) ?? "";
-            var otp = Text(body, "otp", true);
+            var factors = _standIn.SecondFactors;
+            string username;
+            lock (_lock) _onboardingUsers.TryGetValue(deviceId, out username);
+            // Confirmed by the key or the push that the seed named; a push waits outside the lock.
+            var byFactor = username != null && (factors.HasSecurityKey(username) || factors.HasPush(username));
+            if (byFactor && !(factors.HasSecurityKey(username)
+                    ? factors.CheckAssertion(username, Text(body, "radiusState", false), Text(body, "otp", false))
+                    : factors.WaitForPush(username)))
+            {
+                throw new ApiException(401, "The push was denied or the security key's answer is not valid.");
+            }
+
             UserConfig user;
             var cookie = Jwt.Encode(RandomNumberGenerator.GetBytes(24));
             lock (_lock)
             {
-                if (!_onboardingUsers.TryGetValue(deviceId, out var username) || !_onboardingSeeds.TryGetValue(deviceId, out var secret))
+                string secret = null;
+                if (!_onboardingUsers.TryGetValue(deviceId, out username) || !byFactor && !_onboardingSeeds.TryGetValue(deviceId, out secret))
                 {
                     throw new ApiException(400, "No OTP seed was handed out for this device.");
                 }
 
-                if (!Totp.Check(secret, otp))
+                if (!byFactor && !Totp.Check(secret, Text(body, "otp", true)))
                 {
                     throw new ApiException(401, "Wrong OTP code.");
                 }
 
                 _onboardingUsers.Remove(deviceId);
                 _onboardingSeeds.Remove(deviceId);
-                _otpSecrets[username] = secret;
+                if (!byFactor)
+                {
+                    _otpSecrets[username] = secret;
+                }
                 _cookies[cookie] = username;
                 user = FindUser(username);
             }

@@ -13,7 +13,9 @@ using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Factory;
 using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.Login.Tasks;
 using Shared.Client.Logic.Components.Remedy;
+using Shared.Client.Logic.Components.Remedy.Types.Otp;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -39,6 +41,7 @@ namespace Shared.Client.Logic.Components.Login
     public class LoginLogic : IDisposable
     {
         private const int ApiVersion = 4;
+        private const int PushWaitSeconds = 60;
 
         private enum Step
         {
@@ -83,14 +86,17 @@ namespace Shared.Client.Logic.Components.Login
         private ControllerUrlAction _controllerUrlAction;
         private IdentityProviderAction _providerAction;
         private OnBoardingOtpAction _otpAction;
+        private OtpMethod _otpMethod;
+        private readonly ISecurityKey _securityKey;
         private ProviderHandler _handler;
         private volatile bool _disposed;
 
         public LoginLogic(LoginData loginData, bool shouldAutoLogin, string encodedMimeUrl, ControllerApi controllerApi,
             IActionCenterProvider actionCenter, ProviderHandlerFactory providerHandlerFactory,
             ISettingsManager settingsManager, ICertificateProvider certificateProvider, ISecureStorage secureStorage,
-            ConfiguratorManager configurator = null)
+            ConfiguratorManager configurator = null, ISecurityKey securityKey = null)
         {
+            _securityKey = securityKey;
             _configurator = configurator;
             _loginData = loginData;
             _autoLogin = shouldAutoLogin;
@@ -532,15 +538,17 @@ namespace Shared.Client.Logic.Components.Login
                 return;
             }
 
-            var url = seed?.OtpAuthUrl ?? "";
+            _otpMethod = OtpMethod.FromSeed(seed);
             _otpAction = new OnBoardingOtpAction
             {
                 Message = e.OtpMessage, Secret = seed?.Secret, Barcode = seed?.Barcode, OtpAuthUrl = seed?.OtpAuthUrl,
-                Push = url.StartsWith("otpauth://push"), FIDO2 = url.StartsWith("otpauth://fido2"),
+                Push = _otpMethod.Kind == OtpMethod.OtpKind.Push, FIDO2 = _otpMethod.Kind == OtpMethod.OtpKind.Fido2,
                 IdentityProviderName = _loginData.IdentityProvider.Name, ControllerUrl = _candidateUrl
             };
             _otpAction.OnUserInput += () => _inputs.Enqueue(OnOtpEntered);
-            _step = Step.WaitOtp;
+            // A push or a security key is asked at once, without a typed code.
+            _otpAction.WaitingPush = _otpAction.Push;
+            _step = _otpAction.Push || _otpAction.FIDO2 ? Step.Onboard : Step.WaitOtp;
             Show(_otpAction);
         }
 
@@ -557,6 +565,7 @@ namespace Shared.Client.Logic.Components.Login
             }
             else
             {
+                _otpAction.WaitingPush = _otpAction.Push;
                 _step = Step.Onboard;
             }
         }
@@ -569,7 +578,9 @@ namespace Shared.Client.Logic.Components.Login
             var provider = _loginData.IdentityProvider;
             try
             {
-                var response = _controllerApi.CoreApi.OnBoardWithOtp(provider, _loginData.DeviceInfo, _otpAction.Otp, null, 0);
+                var otp = _otpAction.FIDO2 ? FIDO2OtpTask.Assertion(_securityKey, _otpMethod) : _otpAction.Otp;
+                var response = _controllerApi.CoreApi.OnBoardWithOtp(provider, _loginData.DeviceInfo, otp, _otpMethod.State,
+                    _otpAction.Push ? PushWaitSeconds : 0);
                 _controllerApi.HandlePostAuthentication(response, ControllerOnBoarding.DistinguishedOnBoardingCookieKey(
                     _certificateProvider.CaCertificate, provider, _loginData.DeviceInfo, true));
             }
@@ -577,6 +588,7 @@ namespace Shared.Client.Logic.Components.Login
             {
                 Log.Warn($"OTP enrolment was refused: {e.Message}");
                 _otpAction.PinErrorMessage = new ErrorMessage(RefusalMessage(e));
+                _otpAction.WaitingPush = false;
                 _step = Step.WaitOtp;
                 Show(_otpAction);
                 return;

@@ -1,6 +1,7 @@
 using Shared.Client.App;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Login.Tasks;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Logic.Provider.Interfaces;
@@ -16,11 +17,14 @@ namespace Shared.Client.Logic.Components.Login
         private readonly ICertificateProvider _certificateProvider;
         private readonly ISecureStorage _secureStorage;
         private readonly ConfiguratorManager _configurator;
+        private readonly ISecurityKey _securityKey;
 
         public LoginLogicFactory(ControllerApi controllerApi, IActionCenterProvider actionCenterProvider,
             ProviderHandlerFactory providerHandlerFactory, ISettingsManager settingsManager,
-            ICertificateProvider certificateProvider, ISecureStorage secureStorage, ConfiguratorManager configurator = null)
+            ICertificateProvider certificateProvider, ISecureStorage secureStorage, ConfiguratorManager configurator = null,
+            ISecurityKey securityKey = null)
         {
+            _securityKey = securityKey;
             _configurator = configurator;
             _controllerApi = controllerApi;
             _actionCenterProvider = actionCenterProvider;
@@ -33,7 +37,7 @@ namespace Shared.Client.Logic.Components.Login
         public LoginLogic Create(LoginData loginData, bool shouldAutoLogin, string encodedMimeUrl)
         {
             return new LoginLogic(loginData, shouldAutoLogin, encodedMimeUrl, _controllerApi, _actionCenterProvider,
-                _providerHandlerFactory, _settingsManager, _certificateProvider, _secureStorage, _configurator);
+                _providerHandlerFactory, _settingsManager, _certificateProvider, _secureStorage, _configurator, _securityKey);
         }
     }
 }

@@ -43,23 +43,28 @@ namespace Shared.Client.Logic.Components.Login.Tasks
                 return;
             }
 
-            string assertion;
+            var info = new OtpRequestInformation(_remedyProperties, Assertion(_securityKey, _method), _method.State, false, false, true);
+            _controllerApi.ValidateOtp(_identityProvider, info, ref Canceled);
+        }
+
+        /// <summary>
+        /// The key's answer to the method's challenge; a key that does not answer throws ErrorMessageException.
+        /// </summary>
+        public static string Assertion(ISecurityKey securityKey, OtpMethod method)
+        {
             try
             {
-                if (_securityKey == null)
+                if (securityKey == null)
                 {
                     throw new IOException("No security key is configured.");
                 }
-                assertion = _securityKey.Sign(_method.RelyingParty, _method.CredentialId, _method.State);
+                return securityKey.Sign(method.RelyingParty, method.CredentialId, method.State);
             }
             catch (IOException e)
             {
                 Log.Warn($"FIDO2 check failed at the security key. Reason: {e.Message}");
                 throw new ErrorMessageException(ControllerOtp.GetOtpErrorMessage(false, true, false), e.Message);
             }
-
-            var info = new OtpRequestInformation(_remedyProperties, assertion, _method.State, false, false, true);
-            _controllerApi.ValidateOtp(_identityProvider, info, ref Canceled);
         }
     }
 }
