@@ -566,6 +566,7 @@ namespace Shared.Client.Logic.Components.Login
             else
             {
                 _otpAction.WaitingPush = _otpAction.Push;
+                Show(_otpAction);
                 _step = Step.Onboard;
             }
         }
