@@ -218,7 +218,7 @@ namespace Shared.Client.Logic
             _actionCenterProvider.DeviceRingfence = authorizationData.RingfenceRules.Count > 0;
             _actionCenterProvider.RingfenceRules = authorizationData.RingfenceRules;
             _actionCenterProvider.Entitlements = authorizationData.UiInfos;
-            _currentServices = new List<VpnService>(); // the next tick sets the new entries' connected gateways
+            ShowConnectedGateways(_currentServices);
 
             Log.Trace("Client auto-update URL '" + authorizationData.ClientUpdateUrl + "'");
 
@@ -712,14 +712,19 @@ namespace Shared.Client.Logic
             if (VpnService.AreServicesEqual(newServices, _currentServices) == false)
             {
                 _actionCenterProvider.Services = newServices;
-                foreach (var info in _actionCenterProvider.Entitlements)
-                {
-                    info.ConnectedGateWay = newServices.FirstOrDefault(service => service.Name == info.SiteName)?.ConnectedGateway;
-                }
-                _actionCenterProvider.Entitlements = _actionCenterProvider.Entitlements;
+                ShowConnectedGateways(newServices);
             }
 
             _currentServices = newServices;
+        }
+
+        private void ShowConnectedGateways(List<VpnService> services)
+        {
+            foreach (var info in _actionCenterProvider.Entitlements)
+            {
+                info.ConnectedGateWay = services.FirstOrDefault(service => service.Name == info.SiteName)?.ConnectedGateway;
+            }
+            _actionCenterProvider.Entitlements = _actionCenterProvider.Entitlements;
         }
 
         /// <summary>
