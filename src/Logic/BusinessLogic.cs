@@ -508,24 +508,26 @@ namespace Shared.Client.Logic
 
         private void UpdateToQueuedState()
         {
-            if (_queuedState == null)
+            var queuedState = _queuedState;
+            if (queuedState == null)
             {
                 return;
             }
 
-            Log.Debug($"Queued state '{_queuedState}']");
+            Log.Debug($"Queued state '{queuedState}']");
             // Clean-up of the action center happens before the transition to disconnecting, so the
             // UI does not keep showing stale session data.
-            if (_queuedState is DisconnectingState)
+            if (queuedState is DisconnectingState)
             {
                 _actionCenterProvider.CleanUp();
             }
 
-            UpdateInternalState(_queuedState);
+            UpdateInternalState(queuedState);
 
             // The queued state is cleared even when the transition is rejected, so an invalid
-            // request is dropped instead of retried every tick.
-            _queuedState = null;
+            // request is dropped instead of retried every tick. A newer request queued meanwhile
+            // stays.
+            System.Threading.Interlocked.CompareExchange(ref _queuedState, null, queuedState);
         }
 
         /// <summary>
@@ -616,7 +618,7 @@ namespace Shared.Client.Logic
         private void HandleOnReinitializeConnections()
         {
             Log.Info("Site connections will be reinitialized.");
-            _tunDriverLogic.ReinitializeConnections();
+            _tunDriverLogic?.ReinitializeConnections();
             (_internalState as LoggedInState)?.ResetTimeout(_settingsManager.TimeoutSettings.ConnectingStatusTimeout);
             NotifyNewState(_internalState);
         }

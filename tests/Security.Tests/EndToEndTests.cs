@@ -101,6 +101,7 @@ namespace Security.Tests
             var task = address.Tasks.Cast<JObject>().Single(t => (string) t["type"] == "controllerUrl");
             Assert.Equal(DisplayMessages.ParseReason("sessionExpired"), (string) task["errorMessage"]);
             Assert.Equal(controller.Url.Authority, (string) task["inputtedControllerUrl"]);
+            connection.Request<object>("reinitializeConnections");
 
             connection.Request<object>("shutdown");
             Assert.True(loop.Join(Wait));

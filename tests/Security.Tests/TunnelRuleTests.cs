@@ -105,12 +105,13 @@ namespace Security.Tests
         {
             var site = Site(ebr: true);
             byte[] Route(byte a, byte b, byte prefix) => new byte[] { 4, prefix, a, b, 0, 0 };
+            _device.AddSiteRoute(site.ProxySiteId, "10.0.0.0/8");
 
             Handle(site, Packet(5, new byte[] { 0 }, Route(10, 0, 8), Route(172, 16, 12), Route(127, 0, 8)));
-            Assert.Equal(new[] { "172.16.0.0/12" }, _device.GetSiteRoutes(site.ProxySiteId));
+            Assert.Equal(new[] { "10.0.0.0/8", "172.16.0.0/12" }, _device.GetSiteRoutes(site.ProxySiteId));
 
             Handle(site, Packet(5, new byte[] { 0 }, Route(192, 168, 16)));
-            Assert.Equal(new[] { "192.168.0.0/16" }, _device.GetSiteRoutes(site.ProxySiteId));
+            Assert.Equal(new[] { "10.0.0.0/8", "192.168.0.0/16" }, _device.GetSiteRoutes(site.ProxySiteId));
         }
 
         [Fact]

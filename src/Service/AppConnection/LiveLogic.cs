@@ -57,8 +57,7 @@ namespace Shared.Client.Service.AppConnection
 
         private static String GenerateNewId()
         {
-            _uniqueId++;
-            return _uniqueId.ToString();
+            return System.Threading.Interlocked.Increment(ref _uniqueId).ToString();
         }
 
         public void Ready()
@@ -69,7 +68,10 @@ namespace Shared.Client.Service.AppConnection
 
         public LiveUiContract GetStatus()
         {
-            return CreateLiveUiContract();
+            lock (_lock)
+            {
+                return CreateLiveUiContract();
+            }
         }
 
         private IAction FindAction(String id)

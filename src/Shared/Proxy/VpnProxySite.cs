@@ -742,8 +742,9 @@ namespace Shared.Proxy
 
         /// <summary>
         /// Makes the tunnel match the new dynamic route set. Routes missing from it are removed,
-        /// and routes not seen before and not already in the static Routes are added. The new list
-        /// then replaces the old one. An empty list removes every dynamic route.
+        /// and routes not seen before are added, except the static Routes, which are never added
+        /// or removed here. The new list then replaces the old one. An empty list removes every
+        /// dynamic route.
         /// </summary>
         private void UpdateDynamicRoutes(List<string> routes)
         {
@@ -752,7 +753,7 @@ namespace Shared.Proxy
                 while (_routes.MoveNext())
                 {
                     var route = _routes.Current;
-                    if (!routes.Exists(x => x.Equals(route)))
+                    if (!routes.Exists(x => x.Equals(route)) && !Routes.Exists(x => x.Equals(route)))
                     {
                         Log.Info($"Route {route} was removed, removing from SdpProxy");
                         _tun.RemoveSiteRoute(ProxySiteId, route);
@@ -847,7 +848,7 @@ namespace Shared.Proxy
                     fragmentBuffer[2] = (byte)((fragment + CTRL_FRAGMENT_HDR_SIZE) / 256);
                     fragmentBuffer[3] = (byte)((fragment + CTRL_FRAGMENT_HDR_SIZE) % 256);
                     fragmentBuffer[4] = VpnSubTypeJsonRpc; // original subtype
-                    fragmentBuffer[5] = ZlibCompression;
+                    fragmentBuffer[5] = controlBuffer[headerLen - 1];
                     // The remaining count lets the receiver work out the total from the first
                     // fragment. For example, 100000 bytes go out as 65529 with 34471 remaining,
                     // then 34471 with 0 remaining.

@@ -44,9 +44,9 @@ namespace Shared.Client.Logic.Components.Controller
 
         public void ReinitializeFetcher(ControllerUrl controllerUrl, int apiVersion, string caCert)
         {
-            // The previous fetcher is disposed before being replaced, so only one stays open at a
-            // time.
-            _implementation?.Dispose();
+            // The previous fetcher is disposed and dropped before being replaced, so only one stays
+            // open at a time and a failed replacement leaves none.
+            CleanUp();
             _implementation = CreateFetcherImpl(controllerUrl, apiVersion, caCert);
         }
 

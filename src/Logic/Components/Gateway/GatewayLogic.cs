@@ -403,7 +403,7 @@ namespace Shared.Client.Logic.Components.Gateway
                !CreateLoginRequest(controlChannelClient, out _loginRequestHandler))
             {
                 // Not possible to do login request because we don't have a claims token
-                return ProcessResult.Success;
+                return ProcessResult.Aborted;
             }
 
             if (!_loginRequestHandler.ResultCollected())
