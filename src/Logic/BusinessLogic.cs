@@ -468,11 +468,11 @@ namespace Shared.Client.Logic
             if (_removeCredentialsOnLogout)
             {
                 ClearLoginSettings();
-                var selectedProvider = IDefaultsManager_SelectedProvider.GetSelectedProvider(_settingsManager);
+                var selectedProvider = SelectedProviderSettings.GetSelectedProvider(_settingsManager);
                 if (selectedProvider is IRememberMe rememberMe)
                 {
                     rememberMe.SetRememberMe(false);
-                    IDefaultsManager_SelectedProvider.SetSelectedProvider(_settingsManager, selectedProvider);
+                    SelectedProviderSettings.SetSelectedProvider(_settingsManager, selectedProvider);
                 }
             }
 

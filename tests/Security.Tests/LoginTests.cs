@@ -108,7 +108,7 @@ namespace Security.Tests
             Assert.Empty(_actionCenter.GetPendingConsumerActions());
             Assert.Equal(("Local", Host), (_actionCenter.IdentityProviderName, _actionCenter.ControllerUrl.Authority));
             Assert.Equal("alice-pass", _app.SecureStorage.FetchCredentials().Password);
-            Assert.True(((CredentialProvider) IDefaultsManager_SelectedProvider.GetSelectedProvider(_app.SettingsManager)).RememberMe);
+            Assert.True(((CredentialProvider) SelectedProviderSettings.GetSelectedProvider(_app.SettingsManager)).RememberMe);
         }
 
         [Fact]
@@ -131,7 +131,7 @@ namespace Security.Tests
         public void AutoSignInWithRememberedCredentialsShowsNoScreen()
         {
             _app.SettingsManager.ControllerUrl = _standIn.Url.ToString();
-            IDefaultsManager_SelectedProvider.SetSelectedProvider(_app.SettingsManager,
+            SelectedProviderSettings.SetSelectedProvider(_app.SettingsManager,
                 new CredentialProvider { Id = ControllerStandInFixture.LocalId, Name = "Local", RememberMe = true });
             _app.SecureStorage.StoreCredentials(new Credentials("alice", "alice-pass"));
 

@@ -333,7 +333,7 @@ namespace Shared.Client.Logic.Components.Login
 
         private void ChooseProvider()
         {
-            var saved = IDefaultsManager_SelectedProvider.GetSelectedProvider(_settingsManager);
+            var saved = SelectedProviderSettings.GetSelectedProvider(_settingsManager);
             var savedOffered = saved == null ? null : _providers.Find(p => p.Name == saved.Name);
             if (!_askProvider && _providers.Count == 1)
             {
@@ -357,7 +357,7 @@ namespace Shared.Client.Logic.Components.Login
             CleanUpHandler();
             if (_providerAction == null)
             {
-                var saved = IDefaultsManager_SelectedProvider.GetSelectedProvider(_settingsManager);
+                var saved = SelectedProviderSettings.GetSelectedProvider(_settingsManager);
                 _providerAction = new IdentityProviderAction
                 {
                     Providers = _providers,
@@ -418,7 +418,7 @@ namespace Shared.Client.Logic.Components.Login
             }
 
             LoadRememberedCredentials(provider);
-            IDefaultsManager_SelectedProvider.SetSelectedProvider(_settingsManager, provider);
+            SelectedProviderSettings.SetSelectedProvider(_settingsManager, provider);
             _loginData.IdentityProvider = provider;
             if (_actionCenter is ActionCenter shown)
             {
@@ -440,7 +440,7 @@ namespace Shared.Client.Logic.Components.Login
                 return;
             }
 
-            var saved = IDefaultsManager_SelectedProvider.GetSelectedProvider(_settingsManager) as CredentialProvider;
+            var saved = SelectedProviderSettings.GetSelectedProvider(_settingsManager) as CredentialProvider;
             credentialProvider.RememberMe = saved != null && saved.Name == provider.Name && saved.RememberMe;
             credentialProvider.Credentials = credentialProvider.RememberMe ? _secureStorage.FetchCredentials() : null;
         }
@@ -621,7 +621,7 @@ namespace Shared.Client.Logic.Components.Login
                 _secureStorage.RemoveCredentials();
             }
 
-            IDefaultsManager_SelectedProvider.SetSelectedProvider(_settingsManager, provider);
+            SelectedProviderSettings.SetSelectedProvider(_settingsManager, provider);
         }
 
         private void Authorize()

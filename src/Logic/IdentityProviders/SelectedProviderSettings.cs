@@ -7,7 +7,7 @@ namespace Shared.Client.Logic.IdentityProviders
     /// <summary>
     /// Reads and writes the provider selected last, kept in the settings as JSON.
     /// </summary>
-    public static class IDefaultsManager_SelectedProvider
+    public static class SelectedProviderSettings
     {
         /// <summary>
         /// Null when none was selected or the saved one cannot be read.
