@@ -724,7 +724,7 @@ namespace Shared.Client.Logic
         {
             foreach (var info in _actionCenterProvider.Entitlements)
             {
-                info.ConnectedGateWay = services.FirstOrDefault(service => service.Name == info.SiteName)?.ConnectedGateway;
+                info.ConnectedGateway = services.FirstOrDefault(service => service.Name == info.SiteName)?.ConnectedGateway;
             }
             _actionCenterProvider.Entitlements = _actionCenterProvider.Entitlements;
         }

@@ -94,7 +94,7 @@ namespace Security.Tests
             Assert.Equal(("site1", true), ((string) site["name"], (bool) site["connected"]));
             Assert.Equal(("Alice Example", "Local"), (connected.User.Name, connected.IdentityProviderName));
             var entitlements = connected.Entitlements.Single();
-            Assert.Equal(("Web servers", (string) site["gateway"]), (entitlements.Entitlements.Single().DisplayName, entitlements.ConnectedGateWay));
+            Assert.Equal(("Web servers", (string) site["gateway"]), (entitlements.Entitlements.Single().DisplayName, entitlements.ConnectedGateway));
 
             connection.RequestWithObject<object>("logout", "sessionExpired");
             var address = Until(model => model.Status == "disconnected" && HasTask(model, "controllerUrl"), answers);

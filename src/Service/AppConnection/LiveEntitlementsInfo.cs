@@ -13,11 +13,8 @@ namespace Shared.Client.Service.AppConnection
         [DataMember(Name = "siteName")]
         public string SiteName { get; set; }
 
-        /// <summary>
-        /// The JSON key is connectedGateway, even though the property is spelled ConnectedGateWay.
-        /// </summary>
         [DataMember(Name = "connectedGateway")]
-        public string ConnectedGateWay { get; set; }
+        public string ConnectedGateway { get; set; }
 
         [DataMember(Name = "entitlements")]
         public List<LiveEntitlementEntryContract> Entitlements { get; set; }
