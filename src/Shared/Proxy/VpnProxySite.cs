@@ -203,30 +203,30 @@ namespace Shared.Proxy
         private void ResendCachedTokens()
         {
             Log.Debug("ResendCachedTokens");
-            var parmas = new JObject();
+            var parameters = new JObject();
             if (entitlementToken != null)
             {
-                parmas.Add("entitlementToken", entitlementToken);
+                parameters.Add("entitlementToken", entitlementToken);
             }
             if (claimsToken != null)
             {
-                parmas.Add("claimsToken", claimsToken);
+                parameters.Add("claimsToken", claimsToken);
             }
             if (untrustedClaimsToken != null)
             {
-                parmas.Add("untrustedClaimsToken", untrustedClaimsToken);
+                parameters.Add("untrustedClaimsToken", untrustedClaimsToken);
             }
-            if (parmas.Count > 0)
+            if (parameters.Count > 0)
             {
                 if (tokenVersion > 0)
                 {
-                    parmas.Add("version", tokenVersion);
+                    parameters.Add("version", tokenVersion);
                 }
 
                 var login = new JObject();
                 login.Add("jsonrpc", "2.0");
                 login.Add("method", "login");
-                login.Add("params", parmas);
+                login.Add("params", parameters);
                 login.Add("id", 13377331);
                 SendTo(login.ToString(), false);
             }
@@ -695,7 +695,7 @@ namespace Shared.Proxy
                             // The length bytes are zeroed because the reassembled message may
                             // exceed 65535 bytes. The recursive call passes checkHeader false, so
                             // its length comes from the len argument instead.
-                            fragmentPacket[2] = fragmentPacket[3] = Uncompressed;
+                            fragmentPacket[2] = fragmentPacket[3] = 0;
                             fragmentPacket[4] = fragmentCompression;
                             HandleControlPacket(fragmentPacket, (int)(CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + fragmentTotalLength),
                                 checkHeader: false);
@@ -735,9 +735,8 @@ namespace Shared.Proxy
         /// </summary>
         private uint GetUInt32(byte[] x, int pos)
         {
-            uint result = ((uint)(x[pos]) << 24) | ((uint)(x[pos + 1]) << 16)
+            return ((uint)(x[pos]) << 24) | ((uint)(x[pos + 1]) << 16)
                 | ((uint)(x[pos + 2]) << 8) | (uint)(x[pos + 3]);
-            return result;
         }
 
         /// <summary>
@@ -748,28 +747,20 @@ namespace Shared.Proxy
         /// </summary>
         private void UpdateDynamicRoutes(List<string> routes)
         {
-            using (var _routes = _dynamicRoutes.GetEnumerator())
+            foreach (var route in _dynamicRoutes)
             {
-                while (_routes.MoveNext())
+                if (!routes.Exists(x => x.Equals(route)) && !Routes.Exists(x => x.Equals(route)))
                 {
-                    var route = _routes.Current;
-                    if (!routes.Exists(x => x.Equals(route)) && !Routes.Exists(x => x.Equals(route)))
-                    {
-                        Log.Info($"Route {route} was removed, removing from SdpProxy");
-                        _tun.RemoveSiteRoute(ProxySiteId, route);
-                    }
+                    Log.Info($"Route {route} was removed, removing from SdpProxy");
+                    _tun.RemoveSiteRoute(ProxySiteId, route);
                 }
             }
-            using (var _routes = routes.GetEnumerator())
+            foreach (var route in routes)
             {
-                while (_routes.MoveNext())
+                if (!_dynamicRoutes.Exists(x => x.Equals(route)) && !Routes.Exists(x => x.Equals(route)))
                 {
-                    var route = _routes.Current;
-                    if (!_dynamicRoutes.Exists(x => x.Equals(route)) && !Routes.Exists(x => x.Equals(route)))
-                    {
-                        Log.Info($"Route {route} was added, updating in SdpProxy");
-                        _tun.AddSiteRoute(ProxySiteId, route);
-                    }
+                    Log.Info($"Route {route} was added, updating in SdpProxy");
+                    _tun.AddSiteRoute(ProxySiteId, route);
                 }
             }
             _dynamicRoutes = routes;
@@ -858,11 +849,11 @@ namespace Shared.Proxy
                     fragmentBuffer[8] = (byte)((remaining >> 8) & 0xFF);
                     fragmentBuffer[9] = (byte)(remaining & 0xFF);
                     System.Array.Copy(controlBuffer, headerLen + count, fragmentBuffer, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, fragment);
-                    int ret2 = (_tunnelCtx != IntPtr.Zero) ?
+                    int written = (_tunnelCtx != IntPtr.Zero) ?
                         OpenSslWrapper.shim_write(_tunnelCtx, fragmentBuffer, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + fragment, 0) : -1;
                     // A short or failed write stops the loop and makes the whole send report
                     // false. Fragments already written are not taken back.
-                    if (ret2 != CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + fragment)
+                    if (written != CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + fragment)
                     {
                         ret = false;
                         break;
@@ -875,9 +866,9 @@ namespace Shared.Proxy
                 controlBuffer[2] = (byte)(msgLen / 256);
                 controlBuffer[3] = (byte)(msgLen % 256);
                 // With no open tunnel the write is skipped and -1 makes the send report false.
-                int ret2 = (_tunnelCtx != IntPtr.Zero) ?
+                int written = (_tunnelCtx != IntPtr.Zero) ?
                     OpenSslWrapper.shim_write(_tunnelCtx, controlBuffer, CTRL_MSG_HDR_SIZE + msgLen, 0) : -1;
-                ret = ret2 == CTRL_MSG_HDR_SIZE + msgLen;
+                ret = written == CTRL_MSG_HDR_SIZE + msgLen;
             }
             return ret;
         }
