@@ -163,7 +163,7 @@ namespace Shared.Client.Logic
             // accepts only LoggingInState or LoggedInState, so starting directly in LoggingInState
             // runs PrepareState and creates the login logic. Staying idle waits for HandleOnReady
             // to queue the login.
-            IInternalState updateToState = waitForReady ? (IInternalState) new IdleState(this) : new LoggingInState(this);
+            IInternalState updateToState = waitForReady ? new IdleState(this) : new LoggingInState(this);
             UpdateInternalState(updateToState);
         }
 

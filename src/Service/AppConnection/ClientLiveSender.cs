@@ -73,8 +73,7 @@ namespace Shared.Client.Service.AppConnection
 
         public Contracts.LiveAppStatusContract GetAppStatus()
         {
-            Contracts.LiveAppStatusContract status = _rpc.RequestWithObject<Contracts.LiveAppStatusContract>("getAppStatus");
-            return status;
+            return _rpc.RequestWithObject<Contracts.LiveAppStatusContract>("getAppStatus");
         }
 
         /// <summary>

@@ -208,8 +208,7 @@ namespace Shared.Client.Service.AppConnection
         public void Kamikaze()
         {
             Log.Info("Kamikaze request received from UI.");
-            Process currentProcess = Process.GetCurrentProcess();
-            currentProcess.Kill();
+            Process.GetCurrentProcess().Kill();
         }
 
         public void SetAutoStart(Boolean autoStart)

@@ -162,7 +162,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
 
             // The RPC error code is read as this enum; codes outside 0 to 9, and InvalidMessage,
             // fall to the default case.
-            var controlChannelErrorCode = (ControlChannelErrorCodes)(int)exception.RpcError.Code;
+            var controlChannelErrorCode = (ControlChannelErrorCodes)exception.RpcError.Code;
             switch (controlChannelErrorCode)
             {
                 case ControlChannelErrorCodes.NoSession:

@@ -483,7 +483,7 @@ namespace Shared.Client.Logic.Components.Ui
         {
             if (!ShouldNotifyConsumer) return;
             Log.Debug("NotifyOnTunServiceSettingsChanged");
-            this.OnTunDriverSettingsChanged?.Invoke();
+            OnTunDriverSettingsChanged?.Invoke();
         }
 
         private void NotifyOnSettingsUpdated(AppSettings settings)
